@@ -45,18 +45,18 @@ namespace PdmAddin.Core
             {
                 try
                 {
-                    switch ((swDocTypes_e)_doc.GetType())
+                    switch ((swDocumentTypes_e)_doc.GetType())
                     {
-                        case swDocTypes_e.swDocASSEMBLY:
+                        case swDocumentTypes_e.swDocASSEMBLY:
                             return CadDocKind.Assembly;
-                        case swDocTypes_e.swDocDRAWING:
+                        case swDocumentTypes_e.swDocDRAWING:
                             return CadDocKind.Drawing;
-                        case swDocTypes_e.swDocPART:
+                        case swDocumentTypes_e.swDocPART:
                             return CadDocKind.Part;
                     }
                 }
                 catch (Exception ex) { Logger.LogException("SwCadDocument: не удалось определить тип документа", ex); }
-                return CadDocKind.Unknown;
+                return CadDocKind.Other;
             }
         }
 

@@ -292,10 +292,10 @@ namespace PdmAddin.Api
         }
 
         public Task<UploadUrlResponse> RequestUploadUrlAsync(
-            Guid folderId, Guid? fileId, string filename, string comment) =>
+            Guid folderId, Guid? existingFileId, string fileName, string comment) =>
             PostAsync<UploadUrlResponse>("files/upload-url", new
             {
-                folder_id = folderId, file_id = fileId, filename, comment,
+                folder_id = folderId, file_id = existingFileId, filename = fileName, comment,
             });
 
         public async Task UploadToS3Async(string uploadUrl, string localFilePath)

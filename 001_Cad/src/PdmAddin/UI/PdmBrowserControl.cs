@@ -499,8 +499,8 @@ namespace PdmAddin.UI
 
         private async Task MoveFileAsync(FileDto file, TreeNode node)
         {
-            Guid? newFolderId = await FileActions.MoveAsync(_api, file.Id, file.Name, UiInvoke).ConfigureAwait(false);
-            if (newFolderId == null) return;
+            var moved = await FileActions.MoveAsync(_api, file.Id, file.Name, UiInvoke).ConfigureAwait(false);
+            if (moved == null) return;
             UiInvoke(() => { node.Remove(); MessageBox.Show($"Файл \"{file.Name}\" перемещён", "PDM"); });
         }
 

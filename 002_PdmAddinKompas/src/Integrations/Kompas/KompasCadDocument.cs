@@ -60,13 +60,13 @@ namespace PdmAddin.Kompas
                         case DocumentTypeEnum.ksDocumentSpecification: return CadDocKind.Specification;
                         case DocumentTypeEnum.ksDocumentPart:          return CadDocKind.Part;
                         case DocumentTypeEnum.ksDocumentAssembly:      return CadDocKind.Assembly;
-                        default:                                       return CadDocKind.Unknown;
+                        default:                                       return CadDocKind.Other;
                     }
                 }
                 catch (Exception ex)
                 {
                     Logger.LogException("KompasCadDocument: не удалось определить тип документа", ex);
-                    return CadDocKind.Unknown;
+                    return CadDocKind.Other;
                 }
             }
         }

@@ -30,17 +30,17 @@ namespace PdmAddin.Kompas
 
         public CadDocKind Classify(string fileName)
         {
-            if (string.IsNullOrEmpty(fileName)) return CadDocKind.Unknown;
+            if (string.IsNullOrEmpty(fileName)) return CadDocKind.Other;
             string ext;
             try { ext = Path.GetExtension(fileName).ToLowerInvariant(); }
-            catch (ArgumentException) { return CadDocKind.Unknown; }
+            catch (ArgumentException) { return CadDocKind.Other; }
             switch (ext)
             {
                 case ".m3d": return CadDocKind.Part;
                 case ".a3d": return CadDocKind.Assembly;
                 case ".cdw": return CadDocKind.Drawing;
                 case ".spw": return CadDocKind.Specification;
-                default:     return CadDocKind.Unknown;
+                default:     return CadDocKind.Other;
             }
         }
 

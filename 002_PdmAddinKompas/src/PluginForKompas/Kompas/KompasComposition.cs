@@ -118,7 +118,7 @@ namespace PdmAddin.Kompas
             }
 
             // к модели и сборке может быть привязана спецификация — она и её чертежи добавляются над корнем
-            if (root.Kind == CadDocKind.Assembly || root.Kind == CadDocKind.Model)
+            if (root.Kind == CadDocKind.Assembly || root.Kind == CadDocKind.Part)
             {
                 try
                 {

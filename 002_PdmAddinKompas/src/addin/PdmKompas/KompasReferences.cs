@@ -330,7 +330,7 @@ namespace PdmAddin.Kompas
             if (!ok)
                 Logger.Log($"KompasReferences: компонент '{before}' не переведён на '{newPath}' "
                     + $"(Update={updated}, FileName после записи '{after}', "
-                    + $"KompasError {_host.LastErrorCode()}: {_host.LastErrorText()})");
+                    + $"KompasError {_host.LastErrorCode(0)}: {_host.LastErrorText()})");
             return ok;
         }
 
@@ -547,7 +547,7 @@ namespace PdmAddin.Kompas
                 }
             }
             Logger.Log($"KompasReferences: ReplaceExternalFilesNames не заменил '{fileName}' "
-                + $"(KompasError {_host.LastErrorCode()}: {_host.LastErrorText()})");
+                + $"(KompasError {_host.LastErrorCode(0)}: {_host.LastErrorText()})");
             return false;
         }
 

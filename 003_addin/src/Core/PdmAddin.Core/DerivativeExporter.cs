@@ -8,15 +8,6 @@ using SolidWorks.Interop.swconst;
 
 namespace PdmAddin.Core
 {
-    /// <summary>Один созданный локально производный файл, готовый к выгрузке.</summary>
-    public class ExportedDerivative
-    {
-        public string Kind { get; set; }
-        public string LocalPath { get; set; }
-        public string ConfigName { get; set; }
-        public long SizeBytes { get; set; }
-    }
-
     /// <summary>
     /// Создаёт производные файлы (eDrawings, STEP, DXF развёртки, PDF) из открытого
     /// документа. Какие производные нужны и с каким расширением, решает справочник
@@ -148,18 +139,7 @@ namespace PdmAddin.Core
         /// с таким именем уже есть, к имени добавляется номер.
         /// </summary>
         private static string TempFileName(string tempDir, string kind, string ext)
-        {
-            var baseName = new string((kind ?? "derivative").Select(c =>
-                ('a' <= c && c <= 'z') || ('A' <= c && c <= 'Z') || ('0' <= c && c <= '9') || c == '_' ? c : '_').ToArray());
-            var fileName = baseName + ext;
-            var n = 2;
-            while (System.IO.File.Exists(System.IO.Path.Combine(tempDir, fileName)))
-            {
-                fileName = $"{baseName}_{n}{ext}";
-                n++;
-            }
-            return fileName;
-        }
+            => CadTempFiles.NeutralName(tempDir, kind, ext);
 
         private static ExportedDerivative Describe(string kind, string path, string configName)
         {

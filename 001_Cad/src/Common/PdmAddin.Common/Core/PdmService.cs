@@ -1745,7 +1745,7 @@ namespace PdmAddin.Core
                 notes = ReplaceStandardPartInOpenDocuments(stubName, localPath, doc);
             }
 
-            _workspace.Register(adopted.FileId, adopted.ProjectId, adopted.FolderId, adopted.Name, localPath);
+            _workspace.Register(adopted.FileId, adopted.ProjectId, adopted.FolderId, adopted.Name, localPath, 0);
 
             try
             {
@@ -2128,7 +2128,8 @@ namespace PdmAddin.Core
                 if (!_staleByOldName.TryGetValue(oldFileName, out var item)) return;
                 // Регистрируем файл под новым путём; папка — из манифеста или папка корня.
                 var folderId = _owner._workspace.FindByFileId(item.FileId)?.FolderId ?? _folderId;
-                _owner._workspace.Register(item.FileId, _projectId, folderId, item.Name, newPath);
+                _owner._workspace.Register(item.FileId, _projectId, folderId, item.Name, newPath,
+                    _owner._workspace.FindByFileId(item.FileId)?.VersionNumber ?? 0);
             }
         }
     }

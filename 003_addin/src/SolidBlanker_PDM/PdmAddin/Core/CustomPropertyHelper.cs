@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using PdmAddin.Common;
 
 namespace PdmAddin.Core
 {

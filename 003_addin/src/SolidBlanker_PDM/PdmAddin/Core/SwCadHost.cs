@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using PdmAddin.Common;
 
 namespace PdmAddin.Core
 {
@@ -23,12 +22,12 @@ namespace PdmAddin.Core
 
         public CadDocKind Classify(string fileName)
         {
-            if (string.IsNullOrEmpty(fileName)) return CadDocKind.Unknown;
+            if (string.IsNullOrEmpty(fileName)) return CadDocKind.Other;
             string ext = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
             if (ext == ".sldprt") return CadDocKind.Part;
             if (ext == ".sldasm") return CadDocKind.Assembly;
             if (ext == ".slddrw") return CadDocKind.Drawing;
-            return CadDocKind.Unknown;
+            return CadDocKind.Other;
         }
 
         public bool IsAssemblyFile(string fileName) { return Classify(fileName) == CadDocKind.Assembly; }

@@ -86,10 +86,10 @@ namespace PdmAddin
                 RemoveCommandManager();
                 RemoveTaskpane();
                 // явно отпускаем COM-ссылки на ICommandManager и ISldWorks, полученные в ConnectToSW.
-                if (_cmdMgr != null)
+                if (_cmdMgr != null && Marshal.IsComObject(_cmdMgr))
                     Marshal.ReleaseComObject(_cmdMgr);
                 _cmdMgr = null;
-                if (_swApp != null)
+                if (_swApp != null && Marshal.IsComObject(_swApp))
                     Marshal.ReleaseComObject(_swApp);
                 _swApp = null;
                 GC.Collect();
@@ -176,7 +176,7 @@ namespace PdmAddin
         {
             if (_taskpaneView == null) return;
             _taskpaneView.DeleteView();
-            Marshal.ReleaseComObject(_taskpaneView);
+            if (Marshal.IsComObject(_taskpaneView)) Marshal.ReleaseComObject(_taskpaneView);
             _taskpaneView = null;
         }
 
