@@ -6,10 +6,10 @@ namespace PdmAddin.CadConversion
     [JsonConverter(typeof(StringEnumConverter))]
     public enum ChamferKind
     {
-        DistanceDistance,
-        AngleDistance,
-        Vertex,
-        Other,
+        TwoDistances,
+        DistanceAngle,
+        ThreeDistances,
+        Unknown,
     }
 
     [JsonConverter(typeof(StringEnumConverter))]

@@ -184,7 +184,7 @@ namespace PdmAddin.CadConversion
         {
             if (node.Suppressed)
             {
-                outcome.Status = OutcomeStatus.Skipped;
+                outcome.Status = OutcomeStatus.NoGeometry;
                 outcome.Message = "погашена в исходнике — не переносится";
                 return;
             }
@@ -193,7 +193,7 @@ namespace PdmAddin.CadConversion
                 case FeatureKind.Sketch:
                     if (_skipSketches.Contains(node.Id))
                     {
-                        outcome.Status = OutcomeStatus.Skipped;
+                        outcome.Status = OutcomeStatus.NoGeometry;
                         outcome.Message = "эскиз размещения отверстий — отверстия строятся по его точкам";
                         return;
                     }
@@ -202,7 +202,7 @@ namespace PdmAddin.CadConversion
                     BuildSketch(node, outcome, axes);
                     break;
                 case FeatureKind.Sketch3D:
-                    outcome.Status = OutcomeStatus.Skipped;
+                    outcome.Status = OutcomeStatus.NoGeometry;
                     outcome.Message = "3D-эскиз: его точки операции берут из описания напрямую";
                     break;
                 case FeatureKind.Loft: BuildLoft(node, outcome); break;
@@ -214,10 +214,10 @@ namespace PdmAddin.CadConversion
                 case FeatureKind.Revolve: BuildRevolve(node, outcome); break;
                 case FeatureKind.Fillet: BuildFillet(node, outcome); break;
                 case FeatureKind.Chamfer: BuildChamfer(node, outcome); break;
-                case FeatureKind.ReferencePlanes3P:
-                case FeatureKind.ReferencePlaneParallel:
+                case FeatureKind.RefPlane:
+                case FeatureKind.RefAxis:
                     // Отдельной операцией не переносятся: плоскость строится на месте, когда она нужна.
-                    outcome.Status = OutcomeStatus.Skipped;
+                    outcome.Status = OutcomeStatus.NoGeometry;
                     outcome.Message = "вспомогательная геометрия: плоскость создаётся там, где на ней строится эскиз";
                     break;
                 default:
@@ -225,7 +225,7 @@ namespace PdmAddin.CadConversion
                     // что по МЦХ исходника тело не меняет.
                     bool changes = node.MassAfter == null ||
                         !MassComparison.Compare(_lastOracle, node.MassAfter, _opt.StepTolerance).Match;
-                    outcome.Status = changes ? OutcomeStatus.Unsupported : OutcomeStatus.Skipped;
+                    outcome.Status = changes ? OutcomeStatus.Skipped : OutcomeStatus.NoGeometry;
                     outcome.Message = changes ? "перенос этого вида операции пока не реализован"
                         : "тело не меняет (по МЦХ исходника) — пропущена без последствий";
                     break;
@@ -238,10 +238,10 @@ namespace PdmAddin.CadConversion
         /// </summary>
         private static bool BreaksOracle(FeatureNode node, FeatureOutcome outcome)
         {
-            if (node.Kind == FeatureKind.Sketch || node.Kind == FeatureKind.ReferencePlanes3P ||
-                node.Kind == FeatureKind.ReferencePlaneParallel || node.Kind == FeatureKind.Sketch3D)
+            if (node.Kind == FeatureKind.Sketch || node.Kind == FeatureKind.RefPlane ||
+                node.Kind == FeatureKind.RefAxis || node.Kind == FeatureKind.Sketch3D)
                 return false;
-            return outcome.Status == OutcomeStatus.Unsupported || outcome.Status == OutcomeStatus.Failed;
+            return outcome.Status == OutcomeStatus.Skipped || outcome.Status == OutcomeStatus.Failed;
         }
 
         /// <summary>Операции вращения по id их эскиза.</summary>
@@ -278,7 +278,7 @@ namespace PdmAddin.CadConversion
                 {
                     if (valid)
                     {
-                        outcome.Status = OutcomeStatus.Ok;
+                        outcome.Status = OutcomeStatus.Native;
                         if (variants.Count > 1) outcome.Notes.Add("вариант «" + variants[i].Label + "» (без проверки оракулом)");
                         if (variants[i].Approximate) MarkApproximate(outcome, "приближение: " + variants[i].Label);
                         // проверка шага всё равно нужна — справочно, без влияния на вердикт
@@ -303,7 +303,7 @@ namespace PdmAddin.CadConversion
                     {
                         _massUnavailable = true;
                         Log("КОМПАС: МЦХ модели не считаются (ноль при построенной операции) — оракул выключен");
-                        outcome.Status = OutcomeStatus.Ok;
+                        outcome.Status = OutcomeStatus.Native;
                         outcome.Notes.Add("МЦХ КОМПАС недоступны — шаг не сверялся");
                         return;
                     }
@@ -312,7 +312,7 @@ namespace PdmAddin.CadConversion
                     Log("КОМПАС: " + node.Name + ": вариант «" + variants[i].Label + "» — " + cmp.Text);
                     if (cmp.Match)
                     {
-                        outcome.Status = OutcomeStatus.Ok; outcome.Step = cmp;
+                        outcome.Status = OutcomeStatus.Native; outcome.Step = cmp;
                         if (i > 0) outcome.Notes.Add("неоднозначность разрешена оракулом: вариант «" + variants[i].Label + "»");
                         if (variants[i].Approximate) MarkApproximate(outcome, "приближение: " + variants[i].Label);
                         return;
@@ -408,7 +408,7 @@ namespace PdmAddin.CadConversion
             bool profOk = !d.SelectedContours || d.Contours != null;
             if (!thinOk || !profOk || d.FlipSideToCut || Unsupported(d.Side1) || (d.Side2 != null && Unsupported(d.Side2)))
             {
-                outcome.Status = OutcomeStatus.Unsupported;
+                outcome.Status = OutcomeStatus.Skipped;
                 outcome.Message = "вариант вытягивания пока не переносится (см. замечания)"; return;
             }
 
@@ -465,7 +465,7 @@ namespace PdmAddin.CadConversion
             outcome.Message = null;
 
             ApplyWithOracle(node, outcome, ext, variants);
-            if (outcome.Status == OutcomeStatus.Ok || outcome.Status == OutcomeStatus.Partial || SafeValid(ext))
+            if (outcome.Status == OutcomeStatus.Native || outcome.Status == OutcomeStatus.Approximate || SafeValid(ext))
             {
                 if (type == Kompas6Constants3D.ksObj3dTypeEnum.o3d_baseExtrusion)
                     outcome.Notes.Add("первая операция построена как o3d_baseExtrusion (o3d_bossExtrusion на пустой детали не сработал)");
@@ -598,7 +598,7 @@ namespace PdmAddin.CadConversion
 
         private static bool Unsupported(EndSpec s)
         {
-            if (s == null || s.Type == EndKind.UpToBody || s.Type == EndKind.UpToSelection) return true;
+            if (s == null || s.Type == EndKind.UpToBody || s.Type == EndKind.Unknown) return true;
             if (s.Type == EndKind.UpToVertex && s.RefPoint == null && !s.MeasuredDepth.HasValue) return true;
             if (s.Type == EndKind.OffsetFromSurface) return !s.MeasuredDepth.HasValue;
             return false;
@@ -672,7 +672,7 @@ namespace PdmAddin.CadConversion
             if (d == null) { Fail(outcome, "в описании нет параметров вращения"); return; }
             if ((d.Thin && d.ThinWall == null) || (d.SelectedContours && d.Contours == null))
             {
-                outcome.Status = OutcomeStatus.Unsupported;
+                outcome.Status = OutcomeStatus.Skipped;
                 outcome.Message = "вариант вращения пока не переносится (см. замечания)"; return;
             }
 
@@ -766,7 +766,7 @@ namespace PdmAddin.CadConversion
             if (d == null) { Fail(outcome, "в описании нет параметров скругления"); return; }
             if (d.SourceFilletType != 0 || d.Asymmetric)
             {
-                outcome.Status = OutcomeStatus.Unsupported;
+                outcome.Status = OutcomeStatus.Skipped;
                 outcome.Message = "вид скругления пока не переносится (см. замечания)"; return;
             }
 
@@ -831,7 +831,7 @@ namespace PdmAddin.CadConversion
             }) });
             outcome.TargetName = string.Join(", ", fillets.Select(f => SafeName(f)));
             _built[node.Id] = new List<IModelObject>(fillets);
-            if (missing > 0 && outcome.Status == OutcomeStatus.Ok)
+            if (missing > 0 && outcome.Status == OutcomeStatus.Native)
             {
                 outcome.Status = OutcomeStatus.Failed;
                 outcome.Message = string.Format("не найдено {0} элементов из исходных", missing);
@@ -845,7 +845,7 @@ namespace PdmAddin.CadConversion
             if (d == null) { Fail(outcome, "в описании нет параметров фаски"); return; }
             if (d.Type != ChamferKind.TwoDistances && d.Type != ChamferKind.DistanceAngle)
             {
-                outcome.Status = OutcomeStatus.Unsupported;
+                outcome.Status = OutcomeStatus.Skipped;
                 outcome.Message = "вид фаски пока не переносится"; return;
             }
 
@@ -896,7 +896,7 @@ namespace PdmAddin.CadConversion
             ApplyWithOracle(node, outcome, chamfers[chamfers.Count - 1].Key, variants);
             outcome.TargetName = string.Join(", ", chamfers.Select(c => SafeName(c.Key)));
             _built[node.Id] = chamfers.Select(c => (IModelObject)c.Key).ToList();
-            if (missing > 0 && outcome.Status == OutcomeStatus.Ok)
+            if (missing > 0 && outcome.Status == OutcomeStatus.Native)
             {
                 outcome.Status = OutcomeStatus.Failed;
                 outcome.Message = string.Format("не найдено {0} рёбер из исходных", missing);
@@ -1050,13 +1050,13 @@ namespace PdmAddin.CadConversion
 
         private static void MarkApproximate(FeatureOutcome outcome, string why)
         {
-            if (outcome.Status == OutcomeStatus.Ok) outcome.Status = OutcomeStatus.Partial;
+            if (outcome.Status == OutcomeStatus.Native) outcome.Status = OutcomeStatus.Approximate;
             outcome.Notes.Add(why);
         }
 
         private static void ResetOutcome(FeatureOutcome outcome)
         {
-            outcome.Status = OutcomeStatus.Ok;
+            outcome.Status = OutcomeStatus.Native;
             outcome.Message = null;
             outcome.Step = null;
         }
@@ -1176,7 +1176,7 @@ namespace PdmAddin.CadConversion
                 }
 
             var result = ApplyRebuildVariants(node, outcome, variants, false);
-            if (result == null || (outcome.Status != OutcomeStatus.Ok && outcome.Status != OutcomeStatus.Partial))
+            if (result == null || (outcome.Status != OutcomeStatus.Native && outcome.Status != OutcomeStatus.Approximate))
             {
                 Log("КОМПАС: " + node.Name + ": родное отверстие не получилось (" + outcome.Message + ") — строю вырезом вращением");
                 outcome.Notes.Add("родное «Отверстие» КОМПАС не совпало с исходником — построено вырезом вращением профиля");
@@ -1566,7 +1566,7 @@ namespace PdmAddin.CadConversion
                 bool ok = result != null && result.Count > 0 && result.All(SafeValid);
                 if (!_opt.UseOracle || node.MassAfter == null || _oracleBroken || _massUnavailable)
                 {
-                    if (ok) { outcome.Status = OutcomeStatus.Ok;
+                    if (ok) { outcome.Status = OutcomeStatus.Native;
                         if (variants.Count > 1) outcome.Notes.Add("вариант «" + variants[i].Label + "» (без проверки оракулом)");
                         if (variants[i].Approximate) MarkApproximate(outcome, "приближение: " + variants[i].Label);
                         if (_opt.UseOracle && node.MassAfter != null) { outcome.Step = MassComparison.Compare(Expected(node.MassAfter), TakeMass(_doc, false, Log), _opt.StepTolerance); outcome.Step.Text = "справочно (геометрия разошлась раньше): " + outcome.Step.Text; }
@@ -1580,7 +1580,7 @@ namespace PdmAddin.CadConversion
                     Log("КОМПАС: " + node.Name + ": вариант «" + variants[i].Label + "» — " + cmp.Text);
                     if (cmp.Match)
                     {
-                        outcome.Status = OutcomeStatus.Ok; outcome.Step = cmp;
+                        outcome.Status = OutcomeStatus.Native; outcome.Step = cmp;
                         if (i > 0) outcome.Notes.Add("неоднозначность разрешена оракулом: вариант «" + variants[i].Label + "»");
                         if (variants[i].Approximate) MarkApproximate(outcome, "приближение: " + variants[i].Label);
                         return result;
@@ -1617,7 +1617,7 @@ namespace PdmAddin.CadConversion
             var d = node.Loft;
             if (d == null) { Fail(outcome, "в описании нет параметров операции по сечениям"); return; }
             if (d.GuideCurveCount > 0 || d.HasCenterline || (d.Thin && d.ThinWall == null))
-            { outcome.Status = OutcomeStatus.Unsupported; outcome.Message = "вариант операции по сечениям пока не переносится (направляющие/осевая — см. замечания)"; return; }
+            { outcome.Status = OutcomeStatus.Skipped; outcome.Message = "вариант операции по сечениям пока не переносится (направляющие/осевая — см. замечания)"; return; }
             if (d.Profiles.Count < 2) { Fail(outcome, "сечений " + d.Profiles.Count + " — нужно не меньше двух"); return; }
 
             var infos = new List<KompasSketchInfo>();
@@ -1652,7 +1652,7 @@ namespace PdmAddin.CadConversion
             { Action thinAction = tvEntry.Value; variants.Add(new Variant(tvEntry.Key.Length > 0 ? tvEntry.Key : "как в исходнике", () => { ends(); thinAction(); }, endsApprox)); }
             outcome.Message = null;
             ApplyWithOracle(node, outcome, loft, variants);
-            if (outcome.Status == OutcomeStatus.Ok || outcome.Status == OutcomeStatus.Partial || SafeValid(loft))
+            if (outcome.Status == OutcomeStatus.Native || outcome.Status == OutcomeStatus.Approximate || SafeValid(loft))
             {
                 if (type == Kompas6Constants3D.ksObj3dTypeEnum.o3d_baseLoft)
                     outcome.Notes.Add("первая операция построена как o3d_baseLoft (o3d_bossLoft на пустой детали не сработал)");
@@ -1871,7 +1871,7 @@ namespace PdmAddin.CadConversion
             else if (d.D2SeedOnly) why = "«только исходный экземпляр» во втором направлении пока не переносится";
             else if (d.HasSecondDirection) why = "второе направление кругового массива пока не переносится";
             if (why == null) return false;
-            outcome.Status = OutcomeStatus.Unsupported; outcome.Message = why; return true;
+            outcome.Status = OutcomeStatus.Skipped; outcome.Message = why; return true;
         }
         private void BuildLinearPattern(FeatureNode node, FeatureOutcome outcome)
         {
@@ -2009,7 +2009,7 @@ namespace PdmAddin.CadConversion
             var d = node.Mirror;
             if (d == null || d.Plane == null) { Fail(outcome, "плоскость зеркала не прочитана"); return; }
             if (!d.Bodies && d.SeedIds.Count == 0)
-            { outcome.Status = OutcomeStatus.Unsupported; outcome.Message = d.FaceMirror ? "зеркало граней пока не переносится" : "у зеркала нет исходных операций"; return; }
+            { outcome.Status = OutcomeStatus.Skipped; outcome.Message = d.FaceMirror ? "зеркало граней пока не переносится" : "у зеркала нет исходных операций"; return; }
 
             var created = new List<IModelObject>();
             IModelObject plane = PlaneForRef(d.Plane, created, outcome);
@@ -2527,9 +2527,9 @@ namespace PdmAddin.CadConversion
             _sketchData[node.Id] = data;
             outcome.TargetName = SafeName(info.Sketch);
 
-            if (skipped > 0) { outcome.Status = OutcomeStatus.Partial; outcome.Message = string.Format("нарисовано {0} сущностей, не перенесено {1}", drawn, skipped); }
-            else outcome.Status = outcome.Status == OutcomeStatus.Partial ? OutcomeStatus.Partial : OutcomeStatus.Ok;
-            if (outcome.Status == OutcomeStatus.Ok)
+            if (skipped > 0) { outcome.Status = OutcomeStatus.Approximate; outcome.Message = string.Format("нарисовано {0} сущностей, не перенесено {1}", drawn, skipped); }
+            else outcome.Status = outcome.Status == OutcomeStatus.Approximate ? OutcomeStatus.Approximate : OutcomeStatus.Native;
+            if (outcome.Status == OutcomeStatus.Native)
                 outcome.Message = string.Format("{0} сущностей", drawn);
         }
 
@@ -2688,7 +2688,7 @@ namespace PdmAddin.CadConversion
                 IModelObject o = CreateOffsetPlane(standard.Value, f);
                 if (o != null)
                 {
-                    if (s != null && s.Kind == SupportKind.Face) { outcome.Status = OutcomeStatus.Partial; outcome.Notes.Add("эскиз на смещённой плоскости вместо грани — связь с гранью потеряна"); }
+                    if (s != null && s.Kind == SupportKind.Face) { outcome.Status = OutcomeStatus.Approximate; outcome.Notes.Add("эскиз на смещённой плоскости вместо грани — связь с гранью потеряна"); }
                     return o;
                 }
             }
@@ -2701,7 +2701,7 @@ namespace PdmAddin.CadConversion
                 {
                     outcome.Notes.Add("плоскость эскиза: " + how);
                     if (s != null && s.Kind == SupportKind.Face)
-                    { outcome.Status = OutcomeStatus.Partial; outcome.Notes.Add("эскиз на построенной плоскости вместо грани — связь с гранью потеряна"); }
+                    { outcome.Status = OutcomeStatus.Approximate; outcome.Notes.Add("эскиз на построенной плоскости вместо грани — связь с гранью потеряна"); }
                     return obj;
                 }
             }

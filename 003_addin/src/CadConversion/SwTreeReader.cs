@@ -7,8 +7,6 @@ namespace PdmAddin.CadConversion
 {
     internal sealed partial class SwTreeReader
     {
-        const double DEG = 180.0 / Math.PI;
-
 
         static void ReadEllipse(SolidWorks.Interop.sldworks.ISketchEllipse el, SketchEntity e)
         {

@@ -179,12 +179,12 @@ namespace KompasAPI7
         IViews Views { get; }
     }
 
-    public interface IViews : IEnumerable
+    public partial interface IViews : IEnumerable
     {
         IView Add(LtViewType Type);
     }
 
-    public interface IDrawingObject
+    public partial interface IDrawingObject
     {
         bool Update();
     }
@@ -211,13 +211,13 @@ namespace KompasAPI7
         string SpecificationDocumentName { get; }
     }
 
-    public interface IModelObject
+    public partial interface IModelObject
     {
         string Name { get; set; }
         bool Update();
     }
 
-    public interface IPart7 : IModelObject
+    public partial interface IPart7 : IModelObject
     {
         string Marking { get; set; }
         string FileName { get; set; }

@@ -10,11 +10,12 @@ using System.Runtime.InteropServices;
 
 namespace SolidWorks.Interop.sldworks
 {
-    public class SwApplication : SldWorks
+    public partial class SwApplication : SldWorks
     {
         private readonly List<SwDocument> _docs = new List<SwDocument>();
         private readonly Dictionary<int, bool> _toggles = new Dictionary<int, bool>();
         private SwDocument _active;
+        private int _newCount;
         private SwCommandManager _cmdMgr;
 
         /// <summary>Открытые документы, активный документ, команды или панели изменились.</summary>
@@ -40,6 +41,17 @@ namespace SolidWorks.Interop.sldworks
             if (doc == null) { Errors = 1; return null; }
             Errors = 0;
             if (doc.MissingReferences().Any()) Warnings = 1;
+            doc.Visible = true;
+            _active = doc;
+            RaiseChanged();
+            return doc;
+        }
+
+        /// <summary>Новый документ без файла, как «Файл → Создать» SolidWorks: «Деталь1», «Сборка2»...</summary>
+        public SwDocument NewDocument(string type)
+        {
+            SwDocument doc = Create(null, new SwDocumentData { Type = type }, null);
+            doc.NewTitle = (type == "assembly" ? "Сборка" : type == "drawing" ? "Чертеж" : "Деталь") + ++_newCount;
             doc.Visible = true;
             _active = doc;
             RaiseChanged();

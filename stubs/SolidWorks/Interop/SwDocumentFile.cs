@@ -9,7 +9,7 @@ using Newtonsoft.Json;
 
 namespace SolidWorks.Interop.sldworks
 {
-    public sealed class SwDocumentData
+    public sealed partial class SwDocumentData
     {
         [JsonProperty("_comment", NullValueHandling = NullValueHandling.Ignore)] public string Comment;
         [JsonProperty("type")] public string Type;   // part | assembly | drawing
@@ -68,7 +68,7 @@ namespace SolidWorks.Interop.sldworks
         [JsonProperty("properties")] public Dictionary<string, string> Properties = new Dictionary<string, string>(StringComparer.Ordinal);
     }
 
-    public sealed class SwFeatureData
+    public sealed partial class SwFeatureData
     {
         [JsonProperty("name")] public string Name;
         [JsonProperty("type")] public string Type;

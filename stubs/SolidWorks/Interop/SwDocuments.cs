@@ -9,7 +9,7 @@ using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks
 {
-    public abstract class SwDocument : ModelDoc2, ModelDocExtension
+    public abstract partial class SwDocument : ModelDoc2, ModelDocExtension
     {
         private string _path;
         private bool _dirty;
@@ -30,7 +30,9 @@ namespace SolidWorks.Interop.sldworks
 
         int IModelDoc2.GetType() => (int)DocType;
         public string GetPathName() => _path ?? "";
-        public string GetTitle() => Path.GetFileName(_path);
+        public string GetTitle() => _path == null ? NewTitle : Path.GetFileName(_path);
+        /// <summary>Заголовок документа, ещё не сохранённого в файл («Деталь1»).</summary>
+        internal string NewTitle { get; set; }
         public bool GetSaveFlag() => _dirty;
         public bool Visible { get; set; }
         public object SelectionManager { get => _selection; set { } }
@@ -142,7 +144,7 @@ namespace SolidWorks.Interop.sldworks
         public override string ToString() => GetTitle();
     }
 
-    public class SwPart : SwDocument, PartDoc
+    public partial class SwPart : SwDocument, PartDoc
     {
         internal SwPart(SwApplication app, string path, SwDocumentData data) : base(app, path, data) { }
         internal override swDocumentTypes_e DocType => swDocumentTypes_e.swDocPART;
@@ -532,7 +534,7 @@ namespace SolidWorks.Interop.sldworks
         }
     }
 
-    public class SwFeature : Feature
+    public partial class SwFeature : Feature
     {
         private readonly List<SwFeatureData> _list;
         private readonly int _index;

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 
 namespace SolidWorks.Interop.sldworks
 {
-    public interface ISldWorks
+    public partial interface ISldWorks
     {
         object ActiveDoc { get; }
         ModelDoc2 OpenDoc6(string FileName, int Type, int Options, string Configuration, ref int Errors, ref int Warnings);
@@ -20,7 +20,7 @@ namespace SolidWorks.Interop.sldworks
     }
     public interface SldWorks : ISldWorks { }
 
-    public interface IModelDoc2
+    public partial interface IModelDoc2
     {
         int GetType();
         string GetPathName();
@@ -36,7 +36,7 @@ namespace SolidWorks.Interop.sldworks
     }
     public interface ModelDoc2 : IModelDoc2 { }
 
-    public interface IModelDocExtension
+    public partial interface IModelDocExtension
     {
         bool SaveAs3(string Name, int Version, int Options, object ExportData, object AdvancedSaveAsOptions,
                      ref int Errors, ref int Warnings);
@@ -59,7 +59,7 @@ namespace SolidWorks.Interop.sldworks
     }
     public interface CustomPropertyManager : ICustomPropertyManager { }
 
-    public interface IPartDoc
+    public partial interface IPartDoc
     {
         bool ExportToDWG2(string FilePath, string ModelName, int Action, bool ExportToSingleFile, object Alignment,
                           bool IsXDirFlipped, bool IsYDirFlipped, int SheetMetalOptions, object Views);
@@ -144,7 +144,7 @@ namespace SolidWorks.Interop.sldworks
     }
     public interface TaskpaneView : ITaskpaneView { }
 
-    public interface IFeature
+    public partial interface IFeature
     {
         string GetTypeName2();
         object GetNextFeature();

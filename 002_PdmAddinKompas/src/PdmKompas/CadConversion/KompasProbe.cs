@@ -102,7 +102,7 @@ namespace PdmAddin.CadConversion
                 Sketch = new SketchData
                 {
                     Frame = new Frame3(Vec3.Zero, Vec3.UnitX, Vec3.UnitY),
-                    Support = new SketchSupport { Kind = SupportKind.DefaultPlane },
+                    Support = new SketchSupport { Kind = SupportKind.StandardPlane },
                     Entities = Rect("r", 0, 0, 100, 50)
                 }
             });
@@ -195,7 +195,7 @@ namespace PdmAddin.CadConversion
             acc.Add(-triangle * 100.0,
                 new Vec3(50, 50 - 2.0 / 3.0, 20 - 2.0 / 3.0),
                 -400.0 + 2.0 * Math.Sqrt(2.0) * 100.0 - 2.0 * triangle);
-            var chamfer = new ChamferData { Type = ChamferKind.EqualDist, Distance1 = 2.0,
+            var chamfer = new ChamferData { Type = ChamferKind.TwoDistances, Distance1 = 2.0,
                 Distance2 = 2.0, Tangent = false };
             chamfer.Edges.Add(new EdgeRef { Start = new Vec3(0, 50, 20), End = new Vec3(100, 50, 20),
                 Mid = new Vec3(50, 50, 20), Curve = "line" });
@@ -215,7 +215,7 @@ namespace PdmAddin.CadConversion
             var revolveSketch = new SketchData
             {
                 Frame = new Frame3(Vec3.Zero, Vec3.UnitX, new Vec3(0, 0, -1)),
-                Support = new SketchSupport { Kind = SupportKind.DefaultPlane },
+                Support = new SketchSupport { Kind = SupportKind.StandardPlane },
                 Entities = Rect("q", 120, 0, 140, 10)
             };
             revolveSketch.Entities.Add(new SketchEntity { Id = "axis", Type = SketchEntityType.Line,
@@ -290,7 +290,7 @@ namespace PdmAddin.CadConversion
             // плита 120×80 высотой 20
             string sp = next();
             tree.Features.Add(sk(sp, "Эскиз-плита", basePlane, Rect("p", 0, 0, 120, 80),
-                SupportKind.DefaultPlane));
+                SupportKind.StandardPlane));
             acc.Add(120.0 * 80 * 20, new Vec3(60, 40, 10), 2 * 120.0 * 80 + 2 * (120.0 + 80) * 20);
             FeatureNode fp = ex(next(), "Плита", sp, 20, Vec3.UnitZ);
             fp.MassAfter = acc.Snapshot();
@@ -357,7 +357,7 @@ namespace PdmAddin.CadConversion
             {
                 Id = next(),
                 Name = "Массив отверстий",
-                Kind = FeatureKind.HoleArray,
+                Kind = FeatureKind.LinearPattern,
                 SourceType = "synthetic",
                 Pattern = new PatternData
                 {
@@ -378,7 +378,7 @@ namespace PdmAddin.CadConversion
             {
                 Id = next(),
                 Name = "Зеркало отверстий",
-                Kind = FeatureKind.HoleMirror,
+                Kind = FeatureKind.Mirror,
                 SourceType = "synthetic",
                 Mirror = new MirrorData
                 {
@@ -435,12 +435,12 @@ namespace PdmAddin.CadConversion
             string slBottom = next();
             tree.Features.Add(sk(slBottom, "Сечение-низ", basePlane,
                 new List<SketchEntity> { new SketchEntity { Id = "c", Type = SketchEntityType.Circle,
-                    Center = new Vec2(200, 0), Radius = 10 } }, SupportKind.DefaultPlane));
+                    Center = new Vec2(200, 0), Radius = 10 } }, SupportKind.StandardPlane));
             string slTop = next();
             Frame3 topFrame = new Frame3(new Vec3(0, 0, 30), Vec3.UnitX, Vec3.UnitY);
             tree.Features.Add(sk(slTop, "Сечение-верх", topFrame,
                 new List<SketchEntity> { new SketchEntity { Id = "c", Type = SketchEntityType.Circle,
-                    Center = new Vec2(200, 0), Radius = 5 } }, SupportKind.Plane));
+                    Center = new Vec2(200, 0), Radius = 5 } }, SupportKind.RefPlane));
             double R1 = 10.0, R2 = 5.0, H = 30.0;
             double qLoft = R1 * R1 + R1 * R2 + R2 * R2;
             double zLoft = H * (R1 * R1 + 2 * R1 * R2 + 3 * R2 * R2) / (4 * qLoft);
@@ -471,7 +471,7 @@ namespace PdmAddin.CadConversion
                 new Vec3(0, Math.Cos(tilt), Math.Sin(tilt)));
             string st = next();
             tree.Features.Add(sk(st, "Эскиз-наклонный", tiltFrame,
-                Rect("q", 0, 0, 20, 10), SupportKind.Plane));
+                Rect("q", 0, 0, 20, 10), SupportKind.RefPlane));
             acc.Add(20.0 * 10 * 5, tiltFrame.ToWorld(new Vec2(10, 5)) + tiltFrame.Normal * 2.5,
                 2.0 * 20 * 10 + 2 * (20.0 + 10) * 5);
             FeatureNode ft = ex(next(), "Брусок-наклонный", st, 5, tiltFrame.Normal);
@@ -485,7 +485,7 @@ namespace PdmAddin.CadConversion
             ellipse.Samples = EllipsePoints(ellipse, 33);
             string se = next();
             tree.Features.Add(sk(se, "Эскиз-эллипс", basePlane, new List<SketchEntity> { ellipse },
-                SupportKind.DefaultPlane));
+                SupportKind.StandardPlane));
             acc.Add(Math.PI * 20 * 10 * 5.0, new Vec3(400, 0, 5.0 / 2),
                 2.0 * Math.PI * 20 * 10 + EllipsePerimeter(20, 10) * 5);
             FeatureNode fe = ex(next(), "Эллипс-тело", se, 5, Vec3.UnitZ);
@@ -497,7 +497,7 @@ namespace PdmAddin.CadConversion
             double sq = Math.Sqrt(0.5);
             const double nr = 10.0, nx = 500.0;
             SketchEntity nurbs = new SketchEntity
-            { Id = "n", Type = SketchEntityType.Nurbs, Degree = 2, Closed = true,
+            { Id = "n", Type = SketchEntityType.Spline, Degree = 2, Closed = true,
                 Points = new List<Vec2>
                 {
                     new Vec2(nx + nr, 0), new Vec2(nx + nr, nr), new Vec2(nx, nr),
@@ -512,7 +512,7 @@ namespace PdmAddin.CadConversion
                 .Select(p => new Vec2(p[0], p[1])).ToList();
             string sn = next();
             tree.Features.Add(sk(sn, "Эскиз-NURBS", basePlane, new List<SketchEntity> { nurbs },
-                SupportKind.DefaultPlane));
+                SupportKind.StandardPlane));
             acc.Add(Math.PI * nr * nr * 5.0, new Vec3(nx, 0, 5.0 / 2),
                 2.0 * Math.PI * nr * nr + 2.0 * Math.PI * nr * 5.0);
             FeatureNode fnu = ex(next(), "NURBS-тело", sn, 5, Vec3.UnitZ);
@@ -524,7 +524,7 @@ namespace PdmAddin.CadConversion
             string sth = next();
             tree.Features.Add(sk(sth, "Эскиз-труба", basePlane,
                 new List<SketchEntity> { new SketchEntity { Id = "c", Type = SketchEntityType.Circle,
-                    Center = new Vec2(600, 0), Radius = tr } }, SupportKind.DefaultPlane));
+                    Center = new Vec2(600, 0), Radius = tr } }, SupportKind.StandardPlane));
             // Труба: объём π(r² − (r−t)²)h, площадь — наружная и внутренняя стенки плюс два торца.
             acc.Add(Math.PI * (tr * tr - (tr - th) * (tr - th)) * td, new Vec3(600, 0, td / 2),
                 2 * Math.PI * tr * td + 2 * Math.PI * (tr - th) * td
@@ -548,7 +548,7 @@ namespace PdmAddin.CadConversion
                         Center = new Vec2(700, 0), Radius = or },
                     new SketchEntity { Id = "inner", Type = SketchEntityType.Circle,
                         Center = new Vec2(700, 0), Radius = nr2 }
-                }, SupportKind.DefaultPlane));
+                }, SupportKind.StandardPlane));
             acc.Add(Math.PI * or * or * tdk, new Vec3(700, 0, tdk / 2),
                 2.0 * Math.PI * or * or + 2.0 * Math.PI * or * tdk);
             FeatureNode fmk = ex(next(), "Диск-по-контуру", skm, tdk, Vec3.UnitZ);

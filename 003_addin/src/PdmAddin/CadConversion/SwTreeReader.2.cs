@@ -376,7 +376,7 @@ namespace PdmAddin.CadConversion
             {
                 for (IFeature sub = feat.GetFirstSubFeature() as IFeature; sub != null && h.PlacementSketchId == null; sub = sub.GetNextSubFeature() as IFeature)
                 {
-                    if (_nodeByName.TryGetValue(sub.Name, out var nd) && (nd.Kind == FeatureKind.Hole || nd.Kind == FeatureKind.Thread))
+                    if (_nodeByName.TryGetValue(sub.Name, out var nd) && (nd.Kind == FeatureKind.Sketch || nd.Kind == FeatureKind.Sketch3D))
                         h.PlacementSketchId = nd.Id;
                 }
             }

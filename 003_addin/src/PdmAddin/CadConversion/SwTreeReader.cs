@@ -177,9 +177,9 @@ namespace PdmAddin.CadConversion
             switch (kind)
             {
                 case FeatureKind.Sketch:
-                case FeatureKind.Plane:
-                case FeatureKind.Axis:
-                case FeatureKind.Space3DSketch:
+                case FeatureKind.RefPlane:
+                case FeatureKind.RefAxis:
+                case FeatureKind.Sketch3D:
                     return false;
                 default:
                     return true;
@@ -191,15 +191,15 @@ namespace PdmAddin.CadConversion
             switch (type)
             {
                 case "ProfileFeature":    return FeatureKind.Sketch;
-                case "RefPlane":          return FeatureKind.Plane;
-                case "RefAxis":           return FeatureKind.Axis;
+                case "RefPlane":          return FeatureKind.RefPlane;
+                case "RefAxis":           return FeatureKind.RefAxis;
                 case "Fillet":            return FeatureKind.Fillet;
                 case "Chamfer":           return FeatureKind.Chamfer;
-                case "3DProfileFeature":  return FeatureKind.Space3DSketch;
+                case "3DProfileFeature":  return FeatureKind.Sketch3D;
                 case "BlendCut":
                 case "Blend":             return FeatureKind.Loft;
                 case "HoleWzd":
-                case "HoleSimple":        return FeatureKind.HoleWizard;
+                case "HoleSimple":        return FeatureKind.Hole;
                 case "LPattern":          return FeatureKind.LinearPattern;
                 case "CirPattern":        return FeatureKind.CircularPattern;
                 case "MirrorPattern":
@@ -248,14 +248,14 @@ namespace PdmAddin.CadConversion
 
             if (def is IExtrudeFeatureData2 extrude)
             {
-                node.Kind = FeatureKind.ExtrudedBoss;
+                node.Kind = FeatureKind.Extrude;
                 node.Extrude = ReadExtrude(feat, extrude, node);
                 return;
             }
 
             if (def is IRevolveFeatureData2 rev)
             {
-                node.Kind = FeatureKind.RevolvedBoss;
+                node.Kind = FeatureKind.Revolve;
                 node.Revolve = ReadRevolve(feat, rev, node);
                 return;
             }
@@ -276,7 +276,7 @@ namespace PdmAddin.CadConversion
 
             if (type == "RefPlane")
             {
-                node.Kind = FeatureKind.Plane;
+                node.Kind = FeatureKind.RefPlane;
                 var plane = feat.GetSpecificFeature2() as IRefPlane;
                 Frame3 planeFrame = plane != null ? FrameOf(plane.Transform) : null;
                 if (planeFrame != null)
@@ -286,7 +286,7 @@ namespace PdmAddin.CadConversion
 
             if (type == "RefAxis")
             {
-                node.Kind = FeatureKind.Axis;
+                node.Kind = FeatureKind.RefAxis;
                 if (TryReadLine(feat, node, out Vec3 p, out Vec3 d))
                     node.RefAxis = new RefAxisData { Point = p, Direction = d };
                 return;
@@ -319,7 +319,7 @@ namespace PdmAddin.CadConversion
                     if (entity != null)
                     {
                         data.Entities.Add(entity);
-                        if (entity.Type == SketchEntityType.Unknown && !entity.Construction)
+                        if (entity.Type == SketchEntityType.Other && !entity.Construction)
                             node.Notes.Add($"Сущность {entity.Id} ({entity.Type}) перенос пока не поддерживает");
                     }
                 }
@@ -341,7 +341,7 @@ namespace PdmAddin.CadConversion
 
             if (refType == 2 && refObj is IFace2 face)
             {
-                support.Kind = SupportKind.PlanarFace;
+                support.Kind = SupportKind.Face;
                 support.FacePoint = PointInsideFace(face);
                 support.FaceNormal = frame.Normal;
                 return support;
@@ -408,7 +408,7 @@ namespace PdmAddin.CadConversion
             }
             if (type == (int)swSketchSegments_e.swSketchTEXT) return null;
 
-            entity.Type = SketchEntityType.Unknown;
+            entity.Type = SketchEntityType.Other;
             entity.Note = $"тип сегмента {type}";
             return entity;
         }

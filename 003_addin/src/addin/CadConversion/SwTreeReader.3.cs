@@ -28,8 +28,8 @@ namespace PdmAddin.CadConversion
                 names.Add(f.Name);
                 if (_nodeByName.TryGetValue(f.Name, out var src))
                 {
-                    if (src.Kind == FeatureKind.Sketch || src.Kind == FeatureKind.Reference
-                        || src.Kind == FeatureKind.Unknown) continue;
+                    if (src.Kind == FeatureKind.Sketch || src.Kind == FeatureKind.RefPlane || src.Kind == FeatureKind.RefAxis
+                        || src.Kind == FeatureKind.Unsupported) continue;
                     ids.Add(src.Id);
                 }
                 else node.Notes.Add("Исходная операция «" + f.Name + "» не найдена среди прочитанных");

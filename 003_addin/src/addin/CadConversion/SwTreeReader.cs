@@ -1,5 +1,4 @@
 using System;
-using PdmAddin.CadConversion.Model;
 using swconst = SolidWorks.Interop.swconst;
 using sw = SolidWorks.Interop.sldworks;
 
@@ -102,13 +101,13 @@ namespace PdmAddin.CadConversion
                 case swconst.swEndConditions_e.swEndCondThroughAll:
                 case swconst.swEndConditions_e.swEndCondThroughAllBoth: spec.Type = EndKind.ThroughAll; break;
                 case swconst.swEndConditions_e.swEndCondThroughNext:
-                case swconst.swEndConditions_e.swEndCondUpToNext: spec.Type = EndKind.ThroughNext; break;
+                case swconst.swEndConditions_e.swEndCondUpToNext: spec.Type = EndKind.UpToNext; break;
                 case swconst.swEndConditions_e.swEndCondMidPlane: spec.Type = EndKind.MidPlane; break;
                 case swconst.swEndConditions_e.swEndCondUpToVertex: spec.Type = EndKind.UpToVertex; break;
                 case swconst.swEndConditions_e.swEndCondUpToSurface: spec.Type = EndKind.UpToSurface; break;
                 case swconst.swEndConditions_e.swEndCondOffsetFromSurface: spec.Type = EndKind.OffsetFromSurface; break;
                 case swconst.swEndConditions_e.swEndCondUpToBody: spec.Type = EndKind.UpToBody; break;
-                default: spec.Type = EndKind.Unsupported; break;
+                default: spec.Type = EndKind.Unknown; break;
             }
 
             // «До поверхности» и «На расстоянии от поверхности»: расстояние от плоскости эскиза до
@@ -191,7 +190,7 @@ namespace PdmAddin.CadConversion
                 }
             }
 
-            if (spec.Type == EndKind.UpToBody || spec.Type == EndKind.Unsupported)
+            if (spec.Type == EndKind.UpToBody || spec.Type == EndKind.Unknown)
                 node.Notes.Add($"Условие «{spec.Type}» перенос пока не поддерживает");
 
             return spec;
@@ -270,8 +269,8 @@ namespace PdmAddin.CadConversion
             {
                 sw.ISketchSegment segment = (sw.ISketchSegment)line;
                 data.AxisEntityId = SegmentId(segment);
-                Vec3 p1 = P2(line.GetStartPoint2());
-                Vec3 p2 = P2(line.GetEndPoint2());
+                Vec2 p1 = P2(line.GetStartPoint2());
+                Vec2 p2 = P2(line.GetEndPoint2());
                 sw.IFeature sk = segment.GetSketch() as sw.IFeature;
                 Frame3 frame = sketchNode.Sketch.Frame;
                 if (sk != null && _sketchByName.TryGetValue(sk.Name, out FeatureNode source) &&

@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 
 namespace KompasStandIn
 {
-    public sealed class DocumentData
+    public sealed partial class DocumentData
     {
         public string Marking { get; set; }
         public string Name { get; set; }

@@ -228,7 +228,7 @@ namespace KompasStandIn
         }
     }
 
-    internal sealed class DrawingDocument : KompasDocument, IKompasDocument2D, IKompasDocument2D1, IViewsAndLayersManager, IViews
+    internal sealed partial class DrawingDocument : KompasDocument, IKompasDocument2D, IKompasDocument2D1, IViewsAndLayersManager, IViews
     {
         public DrawingDocument(KompasApplication app, DocumentData data, string path, bool visible, bool readOnly)
             : base(app, data, path, visible, readOnly)
@@ -277,7 +277,7 @@ namespace KompasStandIn
     }
 
     /// <summary>Деталь/сборка документа (entry = null) или компонент сборки (вхождение entry).</summary>
-    internal sealed class ModelPart : Part7, ISheetMetalContainer
+    internal sealed partial class ModelPart : Part7, ISheetMetalContainer
     {
         private readonly KompasDocument _doc;
         private readonly List<ComponentData> _owner;
@@ -374,12 +374,12 @@ namespace KompasStandIn
         }
     }
 
-    internal sealed class PlainView : IView
+    internal sealed partial class PlainView : IView
     {
         public bool Update() => true;
     }
 
-    internal sealed class DrawingView : IAssociationView
+    internal sealed partial class DrawingView : IAssociationView
     {
         private readonly DrawingDocument _doc;
         private readonly ViewData _view;

@@ -61,7 +61,7 @@ namespace PdmAddin.CadConversion
         public static MassSnapshot Mass(object modelDoc)
         {
             var doc = modelDoc as IModelDoc2 ?? throw new ArgumentException("Ожидался IModelDoc2", nameof(modelDoc));
-            return SwTreeReader.TakeMass(doc, withInertia: true);
+            return SwTreeReader.TakeMass(doc, true, null);
         }
 
         /// <summary>Тихое сохранение копии документа по указанному пути; прежний файл удаляется.</summary>
