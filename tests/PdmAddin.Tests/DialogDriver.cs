@@ -2,7 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
+
+// Окна WinForms под Mono живут в одном потоке интерфейса: тесты разных коллекций не идут одновременно.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PdmAddin.Tests
 {
@@ -21,11 +25,28 @@ namespace PdmAddin.Tests
             new List<KeyValuePair<Func<Form, bool>, Func<Form, bool>>>();
         private readonly HashSet<Form> _handled = new HashSet<Form>();
 
+        // Mono шлёт продолжения await окон (WindowsFormsSynchronizationContext) в поток, создавший его общий
+        // скрытый элемент, — в поток первого теста с окнами; тест, ведущий окна, забирает этот элемент себе.
+        private static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext)
+            .GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+        private readonly SynchronizationContext _previousContext = SynchronizationContext.Current;
+
         public List<string> Messages { get; } = new List<string>();
 
-        public DialogDriver() { Application.Idle += OnIdle; }
+        public DialogDriver()
+        {
+            var invoker = new Control();
+            invoker.CreateControl();
+            InvokeControl?.SetValue(null, invoker);
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            Application.Idle += OnIdle;
+        }
 
-        public void Dispose() { Application.Idle -= OnIdle; }
+        public void Dispose()
+        {
+            Application.Idle -= OnIdle;
+            SynchronizationContext.SetSynchronizationContext(_previousContext);
+        }
 
         /// <summary>Окно типа <typeparamref name="T"/>: заполнить и закрыть (действие само ставит DialogResult или жмёт кнопку).</summary>
         public DialogDriver On<T>(Action<T> act) where T : Form
@@ -62,9 +83,15 @@ namespace PdmAddin.Tests
                     // MessageBox без правила закрывается как «OK», чтобы тест не завис.
                     form.DialogResult = DialogResult.OK;
                 }
-                else if (!rule.Value(form))
+                else
                 {
-                    continue;
+                    // На время правила окно помечено: окна, которые оно откроет, разбирает вложенный Idle.
+                    _handled.Add(form);
+                    if (!rule.Value(form))
+                    {
+                        _handled.Remove(form);
+                        continue;
+                    }
                 }
                 if (text != null) Messages.Add(text);
                 _handled.Add(form);

@@ -124,6 +124,8 @@ namespace PdmAddin.Core
                 if (!c.IsNew || c.IsStub || c.Node.IsVirtual || c.Node.Doc == null
                     || c.ReplacesStub) continue;
                 string designation = DesignationOf(c.Node.Doc);
+                // Заглушку называют обозначением с расширением файла модели.
+                if (!string.IsNullOrEmpty(designation)) designation += System.IO.Path.GetExtension(c.Node.FileName);
                 // Обозначение, совпадающее с именем файла, — это сам документ.
                 if (string.IsNullOrEmpty(designation)
                     || string.Equals(designation, c.Node.FileName,

@@ -2,7 +2,7 @@
 // создаёт класс библиотеки из её сборки, вызывает InitLibrary(IApplication), FillLibraryMenu в своё меню «PDM»,
 // спрашивает GetLibraryCommandState/GetDisableReason для доступности и галочек, RunLibraryCommand(id, 0) по щелчку,
 // ставит кнопки на панель по appCommand из PdmKompas.xml рядом с библиотекой, держит открытые документы
-// с активным и вызывает BeginUnloadLibrary при закрытии.
+// с активным (открытые и новые, ещё без файла) и вызывает BeginUnloadLibrary при закрытии.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -47,6 +47,10 @@ namespace KompasStandIn.Host
 
             var menu = new MenuStrip();
             var file = new ToolStripMenuItem("Файл");
+            var create = new ToolStripMenuItem("Создать");
+            foreach (var kind in KindNames)
+                create.DropDownItems.Add(kind.Value, null, (s, e) => _app.Documents.Add(kind.Key, true));
+            file.DropDownItems.Add(create);
             file.DropDownItems.Add(new ToolStripMenuItem("Открыть...", null, (s, e) => OpenInteractive()) { ShortcutKeys = Keys.Control | Keys.O });
             file.DropDownItems.Add(new ToolStripMenuItem("Закрыть документ", null, (s, e) => CloseActive()));
             file.DropDownItems.Add(new ToolStripSeparator());

@@ -1,7 +1,8 @@
 // Stand-in for SolidWorks: the host window. Does SolidWorks' part for an add-in and no more: loads the add-in
 // assembly, creates its ISwAddin class and calls ConnectToSW; shows its command groups as menus and toolbars
 // whose entries ask the …Enable callback and call the command's method; docks its task pane controls; opens
-// documents (command line, File → Open), keeps the active one; calls DisconnectFromSW on close.
+// documents (command line, File → Open), creates new ones not yet saved (File → New), keeps the active one;
+// calls DisconnectFromSW on close.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -40,6 +41,11 @@ namespace SwHost
             Size = new Size(1200, 760);
 
             var file = new ToolStripMenuItem("Файл");
+            var create = new ToolStripMenuItem("Создать");
+            create.DropDownItems.Add("Деталь", null, (s, e) => _app.NewDocument("part"));
+            create.DropDownItems.Add("Сборка", null, (s, e) => _app.NewDocument("assembly"));
+            create.DropDownItems.Add("Чертёж", null, (s, e) => _app.NewDocument("drawing"));
+            file.DropDownItems.Add(create);
             file.DropDownItems.Add("Открыть...", null, (s, e) => OpenWithDialog());
             file.DropDownItems.Add("Сохранить", null, (s, e) => SaveActive());
             file.DropDownItems.Add("Закрыть документ", null, (s, e) => { if (_app.Active != null) _app.CloseDoc(_app.Active.GetTitle()); });

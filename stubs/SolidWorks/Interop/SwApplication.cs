@@ -94,7 +94,9 @@ namespace SolidWorks.Interop.sldworks
         {
             SwDocument doc = Find(Name);
             if (doc == null) return;
-            _docs.Remove(doc);
+            // Модель, которую использует другой открытый документ, остаётся загруженной: закрывается только её окно.
+            if (_docs.Any(d => d.ReferencedDocuments().Contains(doc))) doc.Visible = false;
+            else _docs.Remove(doc);
             // Невидимые документы, на которые больше никто не ссылается, закрываются вместе с ним.
             bool removed = true;
             while (removed)
@@ -102,7 +104,7 @@ namespace SolidWorks.Interop.sldworks
                 var used = new HashSet<SwDocument>(_docs.SelectMany(d => d.ReferencedDocuments()));
                 removed = _docs.RemoveAll(d => !d.Visible && !used.Contains(d)) > 0;
             }
-            if (!_docs.Contains(_active)) _active = _docs.LastOrDefault(d => d.Visible);
+            if (_active == doc || !_docs.Contains(_active)) _active = _docs.LastOrDefault(d => d.Visible);
             RaiseChanged();
         }
 

@@ -253,8 +253,11 @@ namespace SolidWorks.Interop.sldworks
                 data.Name = System.IO.Path.GetFileNameWithoutExtension(path) + "-" + (assembly.Components.Count + 1);
         }
 
+        private string _path;
+
         public SwComponentData Data { get; }
-        public string Path { get; private set; }
+        // Загруженная модель, пересохранённая под другим именем («Сохранить как»), уводит за собой ссылку компонента.
+        public string Path { get => Document?.GetPathName() ?? _path; private set => _path = value; }
         public SwDocument Document { get; private set; }
 
         internal void Load()

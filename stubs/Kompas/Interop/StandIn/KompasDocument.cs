@@ -126,9 +126,18 @@ namespace KompasStandIn
             if (ext == NativeExtension(DocumentType))
             {
                 if (!WriteNative(full)) return;
+                string old = _path;
                 _path = full;
                 _readOnly = false;
                 MarkChanged(false);
+                // Открытые документы, ссылавшиеся на прежний файл, теперь ссылаются на новый.
+                if (old != null && !DocumentData.SamePath(old, full))
+                    foreach (var d in App.OpenDocuments)
+                        if (d != this && d.Data.ReplacePath(old, full) > 0)
+                        {
+                            d.ForgetReferencedFiles();
+                            d.MarkChanged(true);
+                        }
                 return;
             }
             try

@@ -333,6 +333,7 @@ namespace PdmAddin.UI
             {
                 _roots.Remove(item.FileId);
             }
+            await Task.Yield(); // таблицу перестраиваем после фиксации флажка, не внутри неё
             await ReloadAsync();
         }
 
