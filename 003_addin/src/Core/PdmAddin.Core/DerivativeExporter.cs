@@ -23,11 +23,11 @@ namespace PdmAddin.Core
         public const string DocAssembly = "assembly";
         public const string DocDrawing = "drawing";
 
-        public const string KindWeb3d = "web3d";
-        public const string KindEDrawing = "edrawing";
-        public const string KindStep = "step";
-        public const string KindDxfFlat = "dxf_flat";
-        public const string KindPdf = "pdf";
+        public const string KindWeb3d = DerivativeKinds.Web3d;
+        public const string KindEDrawing = DerivativeKinds.EDrawing;
+        public const string KindStep = DerivativeKinds.Step;
+        public const string KindDxfFlat = DerivativeKinds.DxfFlat;
+        public const string KindPdf = DerivativeKinds.Pdf;
 
         /// <summary>Тип документа по имени выпускаемого файла; null, если это не документ SolidWorks.</summary>
         public static string DocTypeOf(string fileName)

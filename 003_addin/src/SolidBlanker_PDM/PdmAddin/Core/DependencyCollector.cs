@@ -12,9 +12,9 @@ namespace PdmAddin.Core
     /// </summary>
     public static class DependencyCollector
     {
-        public const string KindComponent = "компонент сборки";
-        public const string KindDrawingModel = "модель чертежа";
-        public const string KindDrawingFor = "чертёж для";
+        public const string KindComponent = CadRelationKinds.Component;
+        public const string KindDrawingModel = CadRelationKinds.DrawingModel;
+        public const string KindDrawingFor = CadRelationKinds.DrawingFor;
 
         public static List<DependencyNode> Collect(SwCadHost host, IModelDoc2 rootDoc)
         {
