@@ -23,13 +23,14 @@ namespace PdmAddin.Core
                 { ".frw", new[] { Kompas, "Фрагмент КОМПАС" } },
             };
 
-        private static string[] Find(string fileName)
+        private static string ExtensionOf(string fileName)
         {
-            string ext;
-            try { ext = Path.GetExtension(fileName ?? ""); }
-            catch (ArgumentException) { return null; }
-            return ByExtension.TryGetValue(ext ?? "", out var row) ? row : null;
+            try { return Path.GetExtension(fileName ?? "").ToLowerInvariant(); }
+            catch (ArgumentException) { return ""; }
         }
+
+        private static string[] Find(string fileName)
+            => ByExtension.TryGetValue(ExtensionOf(fileName), out var row) ? row : null;
 
         /// <summary>Код CAD, как его знает сервер (список cads справочника производных).</summary>
         public static string ServerCodeOf(ICadHost cad)
@@ -56,7 +57,7 @@ namespace PdmAddin.Core
         /// <summary>Тип файла для показа, например «Деталь КОМПАС (.m3d)».</summary>
         public static string LabelOf(string fileName)
         {
-            string ext = Path.GetExtension(fileName ?? "").ToLowerInvariant();
+            string ext = ExtensionOf(fileName);
             var row = Find(fileName);
             if (row != null) return row[1] + " (" + ext + ")";
             return string.IsNullOrEmpty(ext) ? "Файл" : "Файл " + ext;

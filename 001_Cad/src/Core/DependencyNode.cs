@@ -108,13 +108,14 @@ namespace PdmAddin.Core
             {
                 foreach (var node in nodes)
                 {
-                    int lowest = node.ChildKeys
-                        .Select(k => byKey.TryGetValue(k, out var c) && c != node ? c.Depth : 0)
-                        .DefaultIfEmpty(0).Min();
-                    node.Depth = Math.Min(lowest, 0) - 1;
+                    node.Depth = DepthAbove(node.ChildKeys
+                        .Select(k => byKey.TryGetValue(k, out var c) && c != node ? c.Depth : 0));
                 }
             }
         }
+
+        /// <summary>Уровень узла над детьми: на один ниже самого низкого из них и не выше -1.</summary>
+        private static int DepthAbove(IEnumerable<int> childDepths) => Math.Min(childDepths.DefaultIfEmpty(0).Min(), 0) - 1;
 
         /// <summary>Узел для файла вне собранного графа (связанный чертёж): сохраняется после своих моделей.</summary>
         public static DependencyNode CreateExternalNode(string path, string relationKind, IEnumerable<DependencyNode> models)
@@ -133,7 +134,7 @@ namespace PdmAddin.Core
                 AddParent(node, model.FileName);
                 node.ChildKeys.Add(NodeKey(model));
             }
-            node.Depth = list.Count == 0 ? -1 : Math.Min(list.Min(m => m.Depth), 0) - 1;
+            node.Depth = DepthAbove(list.Select(m => m.Depth));
             try { if (File.Exists(path)) node.LocalModifiedAt = File.GetLastWriteTime(path); }
             catch { }
             return node;

@@ -361,12 +361,7 @@ namespace PdmAddin.UI
             HashSet<string> defaults = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string type in present)
             {
-                foreach (string code in _derivativeRules.CodesFor(type))
-                {
-                    DerivativeTypeDto d = _derivativeRules.Type(code);
-                    if (d == null || d.AppliesTo(type, cadCode))
-                        defaults.Add(code);
-                }
+                defaults.UnionWith(DerivativeOptions.FromRules(_derivativeRules, type, cadCode).Kinds);
             }
 
             foreach (DerivativeTypeDto type in _derivativeRules.Catalog)

@@ -2127,9 +2127,9 @@ namespace PdmAddin.Core
                 if (!_registerInManifest) return;
                 if (!_staleByOldName.TryGetValue(oldFileName, out var item)) return;
                 // Регистрируем файл под новым путём; папка — из манифеста или папка корня.
-                var folderId = _owner._workspace.FindByFileId(item.FileId)?.FolderId ?? _folderId;
-                _owner._workspace.Register(item.FileId, _projectId, folderId, item.Name, newPath,
-                    _owner._workspace.FindByFileId(item.FileId)?.VersionNumber ?? 0);
+                var known = _owner._workspace.FindByFileId(item.FileId);
+                var folderId = known?.FolderId ?? _folderId;
+                _owner._workspace.Register(item.FileId, _projectId, folderId, item.Name, newPath, known?.VersionNumber ?? 0);
             }
         }
     }
