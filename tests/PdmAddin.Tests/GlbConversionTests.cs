@@ -38,6 +38,17 @@ namespace PdmAddin.Tests
             return gltf;
         }
 
+        /// <summary>Значения accessor-а из BIN-чанка: float у вершин и нормалей, uint у индексов.</summary>
+        private static double[] ReadAccessor(string path, JObject gltf, JToken accessor)
+        {
+            byte[] data = File.ReadAllBytes(path);
+            int start = 28 + (int)BitConverter.ToUInt32(data, 12) + (int)gltf["bufferViews"][(int)accessor["bufferView"]]["byteOffset"];
+            int count = (int)accessor["count"] * ((string)accessor["type"] == "VEC3" ? 3 : 1);
+            bool floats = (int)accessor["componentType"] == 5126;
+            return Enumerable.Range(0, count).Select(i => floats ? BitConverter.ToSingle(data, start + i * 4)
+                                                                 : (double)BitConverter.ToUInt32(data, start + i * 4)).ToArray();
+        }
+
         [Fact]
         public void StlAsciiAndBinary_WriteWeldedMeshInMetres()
         {
@@ -92,16 +103,18 @@ Transform { translation 100 0 0 children [
     geometry IndexedFaceSet { coord Coordinate { point [ 0 0 0, 10 0 0, 10 10 0, 0 10 0 ] } coordIndex [ 0 1 2 3 -1 ] } }
   Shape { appearance Appearance { material Material { diffuseColor 0 0 1 transparency 0.5 } }
     geometry IndexedFaceSet { coord Coordinate { point [ 0 0 5, 10 0 5, 0 10 5 ] } coordIndex [ 0 1 2 -1 ] } }
+  Shape { appearance Appearance { material Material { diffuseColor 0 1 0 } }
+    geometry IndexedFaceSet { ccw FALSE coord Coordinate { point [ 0 0 9, 10 0 9, 0 10 9 ] } coordIndex [ 0 1 2 -1 ] } }
 ] }
 ");
             string glb = Path.Combine(_dir, "m.glb");
             var result = VrmlToGlb.Convert(wrl, glb);
-            Assert.Equal(3, result.Triangles);
-            Assert.Equal(2, result.Materials);
+            Assert.Equal(4, result.Triangles);
+            Assert.Equal(3, result.Materials);
 
             JObject gltf = ReadGlb(glb);
             var prims = gltf["meshes"][0]["primitives"].ToList();
-            Assert.Equal(2, prims.Count);
+            Assert.Equal(3, prims.Count);
             Assert.Equal(6, (int)gltf["accessors"][(int)prims[0]["indices"]]["count"]);
             Assert.Equal(3, (int)gltf["accessors"][(int)prims[1]["indices"]]["count"]);
             var position = gltf["accessors"][(int)prims[0]["attributes"]["POSITION"]];
@@ -110,6 +123,15 @@ Transform { translation 100 0 0 children [
             var materials = gltf["materials"];
             Assert.Equal(1.0, (double)materials[0]["pbrMetallicRoughness"]["baseColorFactor"][0], 3);
             Assert.Equal("BLEND", (string)materials[1]["alphaMode"]);
+
+            // Грань с ccw FALSE без нормалей: нормаль смотрит туда же, куда обход её треугольника.
+            var accessors = gltf["accessors"];
+            double[] points = ReadAccessor(glb, gltf, accessors[(int)prims[2]["attributes"]["POSITION"]]);
+            double[] normals = ReadAccessor(glb, gltf, accessors[(int)prims[2]["attributes"]["NORMAL"]]);
+            int[] tri = ReadAccessor(glb, gltf, accessors[(int)prims[2]["indices"]]).Select(i => (int)i).ToArray();
+            Func<int, int, double> edge = (v, axis) => points[tri[v] * 3 + axis] - points[tri[0] * 3 + axis];
+            double windingZ = edge(1, 0) * edge(2, 1) - edge(1, 1) * edge(2, 0);
+            Assert.All(tri, v => Assert.True(normals[v * 3 + 2] * windingZ > 0));
         }
     }
 }

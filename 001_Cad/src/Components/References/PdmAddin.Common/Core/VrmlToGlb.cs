@@ -495,6 +495,7 @@ namespace PdmAddin.Core
                     if (polygon.Count >= 3)
                     {
                         double[] faceNormal = FaceNormal(points, index, polygon, m);
+                        if (!ccw) faceNormal = new[] { -faceNormal[0], -faceNormal[1], -faceNormal[2] };
                         for (int k = 1; k + 1 < polygon.Count; k++)
                         {
                             int a = polygon[0], b = polygon[k], c = polygon[k + 1];
