@@ -49,6 +49,7 @@ namespace ConvertPart
                 else Console.Error.WriteLine("Деталь КОМПАС не сохранена: " + error);
                 KompasModelBuilder.Close(model);
                 Console.WriteLine(report.ToText());
+                if (report.TargetFile == null) return 1;
             }
             return 0;
         }

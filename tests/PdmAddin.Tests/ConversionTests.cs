@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using KompasStandIn;
+using Newtonsoft.Json.Linq;
 using PdmAddin.CadConversion;
 using SolidWorks.Interop.sldworks;
 using Xunit;
@@ -15,12 +16,12 @@ namespace PdmAddin.Tests
         private static string Sample([CallerFilePath] string here = "") =>
             Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", "examples", "ConvertPart", "sample.sldprt"));
 
-        private static FeatureTree ReadSample()
+        private static FeatureTree ReadSample(string path = null, SwReadOptions options = null)
         {
             var sw = new SwApplication();
-            object doc = SwFeatureReader.OpenPart(sw, Sample(), out string error);
+            object doc = SwFeatureReader.OpenPart(sw, path ?? Sample(), out string error);
             Assert.True(doc != null, error);
-            try { return SwFeatureReader.Read(sw, doc); }
+            try { return SwFeatureReader.Read(sw, doc, options); }
             finally { SwFeatureReader.Close(sw, doc); }
         }
 
@@ -83,6 +84,25 @@ namespace PdmAddin.Tests
             Assert.Null(Node(tree, "Эскиз1").MassAfter);
             Assert.Equal(35, tree.FinalMass.BoxMax.Z, 6);
             Assert.Equal(tree.Features.Last().MassAfter.Volume, tree.FinalMass.Volume, 6);
+        }
+
+        [Fact]
+        public void CutAfterUnreadableFirstBodyStaysCutWithoutStepOracle()
+        {
+            // Первое тело даёт операция, которую перенос не читает (вытягивание по траектории).
+            var part = JObject.Parse(File.ReadAllText(Sample()));
+            part["features"].Single(f => (string)f["name"] == "Бобышка-Вытянуть1")["type"] = "Sweep";
+            string path = Path.Combine(Path.GetTempPath(), "conv-" + Guid.NewGuid().ToString("N") + ".sldprt");
+            File.WriteAllText(path, part.ToString());
+            try
+            {
+                FeatureTree tree = ReadSample(path, new SwReadOptions { StepOracle = false });
+                Assert.Equal(FeatureKind.Unsupported, Node(tree, "Бобышка-Вытянуть1").Kind);
+                FeatureNode cut = Node(tree, "Вырез-Вытянуть1");
+                Assert.True(cut.Extrude.Cut);
+                Assert.Empty(cut.Notes);
+            }
+            finally { File.Delete(path); }
         }
 
         [Fact]

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -91,6 +93,46 @@ namespace PdmAddin.Tests
         }
 
         [Fact]
+        public void HealOfModelIsRetriedWhenRenamedComponentWasNotDownloaded()
+        {
+            using (var h = ForSolidWorks(_server))
+            using (var host = new CadWindow())
+            using (var driver = new DialogDriver())
+            {
+                string part = h.Name("ребро", ".sldprt"), renamed = h.Name("ребро-2", ".sldprt");
+                string asm = h.Name("каркас", ".sldasm"), drw = h.Name("каркас", ".slddrw");
+                h.Write(part, SwPart("КР-01.001", "Ребро"));
+                h.Write(asm, SwAsm(part));
+                h.Open(h.Write(drw, new
+                {
+                    type = "drawing",
+                    sheets = new[] { new { name = "Лист1", views = new[] { new { name = "Вид1", type = "named", model = asm } } } }
+                }));
+                SaveActive(h, "Сборки");
+                Guid partId = h.Workspace.FindByFileName(part).FileId;
+                h.Sw.CloseDoc(h.Sw.Active.GetPathName());
+                Directory.Delete(h.Dir, true);
+
+                // Чертёж открыт из PDM (всё в кэше), затем деталь переименована в PDM.
+                var browser = Browser(h, host);
+                Action openDrawing = () =>
+                {
+                    MenuClick(browser, FileNode(browser, drw, "Сборки"), "Открыть");
+                    h.Sw.CloseDoc(h.Sw.Active.GetPathName());
+                };
+                openDrawing();
+                h.Api.RenameFileAsync(partId, renamed, null).Wait();
+
+                // Файл детали под новым именем не скачался — сборка не отмечается проверенной,
+                // и при следующем открытии чертежа её ссылка переводится на новое имя.
+                using (new ServerError(h.Api, "/files/" + partId + "/download-url")) openDrawing();
+                Assert.Equal(new[] { part }, SwDocumentData.Read(h.Workspace.GetLocalPath(h.ProjectId, asm)).Components.Select(c => c.File));
+                openDrawing();
+                Assert.Equal(new[] { renamed }, SwDocumentData.Read(h.Workspace.GetLocalPath(h.ProjectId, asm)).Components.Select(c => c.File));
+            }
+        }
+
+        [Fact]
         public void CardOpensHistoricVersionAsArchiveCopy()
         {
             using (var h = ForKompas(_server))
@@ -151,6 +193,17 @@ namespace PdmAddin.Tests
                     f.DialogResult = DialogResult.OK;
                 });
                 var node = FileNode(browser, part, "Сборки");
+
+                // Без списка «где используется» (сбой сервера) файл не переименовывается: ссылки сборки не обновить.
+                using (new ServerError(h.Api, "/where-used"))
+                {
+                    MenuClick(browser, node, "Переименовать");
+                    Pump(() => driver.Messages.Count > 0);
+                }
+                Assert.StartsWith("Не удалось переименовать: не получен список сборок", driver.Messages.Single());
+                Assert.Equal(part, h.Api.GetFileAsync(h.Workspace.FindByFileName(part).FileId).Result.Name);
+                driver.Messages.Clear();
+
                 MenuClick(browser, node, "Переименовать");
                 Pump(() => driver.Messages.Count > 0);
 
@@ -266,6 +319,39 @@ namespace PdmAddin.Tests
         }
 
         // ---- данные и панель ----
+
+        /// <summary>
+        /// Сбой сервера (500) на запросах клиента, путь которых содержит <c>path</c>; остальные уходят на сервер.
+        /// Пока объект не освобождён, клиент ходит через него.
+        /// </summary>
+        private sealed class ServerError : DelegatingHandler
+        {
+            private static readonly FieldInfo Http = typeof(ApiClient).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance);
+            private readonly ApiClient _api;
+            private readonly HttpClient _original;
+            private readonly string _path;
+
+            public ServerError(ApiClient api, string path) : base(new HttpClientHandler())
+            {
+                _api = api;
+                _path = path;
+                _original = (HttpClient)Http.GetValue(api);
+                var http = new HttpClient(this, false) { BaseAddress = _original.BaseAddress };
+                http.DefaultRequestHeaders.Authorization = _original.DefaultRequestHeaders.Authorization;
+                Http.SetValue(api, http);
+            }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                request.RequestUri.AbsolutePath.Contains(_path)
+                    ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent("{\"detail\": \"сбой сервера\"}") })
+                    : base.SendAsync(request, cancellationToken);
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing) Http.SetValue(_api, _original);
+                base.Dispose(disposing);
+            }
+        }
 
         private static object SwAsm(params string[] parts) => new
         {

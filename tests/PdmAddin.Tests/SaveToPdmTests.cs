@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -170,6 +171,37 @@ namespace PdmAddin.Tests
         }
 
         [Fact]
+        public void SolidWorksDrawingOfTwoSheetsIsSavedWithBothModelsAndFlatPattern()
+        {
+            using (var h = ForSolidWorks(_server))
+            {
+                // Лист 1 — деталь, лист 2 — листовая пластина (образец заменителя) с развёрткой.
+                string part = h.Name("ось", ".sldprt"), plate = h.Name("пластина", ".sldprt"), drw = h.Name("ось", ".slddrw");
+                h.Write(part, SwPart("ОС-01.001", "Ось"));
+                File.Copy(Path.Combine(Root(), "stubs", "SolidWorks", "samples", "plate.sldprt"), Path.Combine(h.Dir, plate));
+                h.Open(h.Write(drw, new
+                {
+                    type = "drawing",
+                    sheets = new[] { part, plate }.Select((m, i) => new
+                    {
+                        name = "Лист" + (i + 1),
+                        views = new[] { new { name = "Вид" + (i + 1), type = "named", model = m } }
+                    })
+                }));
+
+                SaveToPdm(h, f =>
+                {
+                    if (!Ready(f)) return false;
+                    Find<CheckBox>(f, c => c.Text.StartsWith("Развёртка")).Checked = true;
+                    return Click(f, Save);
+                });
+                Func<string, Guid> id = n => h.Workspace.FindByFileName(n).FileId;
+                Assert.Equal(new[] { part, plate }.OrderBy(n => n), h.Api.GetChildrenAsync(id(drw)).Result.Select(c => c.FileName).OrderBy(n => n));
+                Assert.Contains("POLYLINE", Encoding.UTF8.GetString(Derivative(h, plate, "dxf_flat")));
+            }
+        }
+
+        [Fact]
         public void DialogRowsShowPdmState()
         {
             using (var h = ForKompas(_server))
@@ -210,6 +242,21 @@ namespace PdmAddin.Tests
                     stub + " | стандартное изделие (будет заведено без файла) | — | True"
                 }, Rows(h, asmPath));
                 Assert.Equal(adoptable + " | новый (в PDM есть заглушка с тем же обозначением) | — | True", Rows(h, adoptablePath).Single());
+            }
+        }
+
+        private static string Root([CallerFilePath] string here = "") =>
+            Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", ".."));
+
+        /// <summary>Содержимое производной <paramref name="kind"/> первой версии файла <paramref name="name"/>.</summary>
+        private byte[] Derivative(AddinHarness h, string name, string kind)
+        {
+            using (var http = new HttpClient())
+            {
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", h.Api.AccessToken);
+                var list = JArray.Parse(http.GetStringAsync(_server.BaseUrl + "/files/"
+                    + h.Workspace.FindByFileName(name).FileId + "/derivatives?version_number=1").Result);
+                return http.GetByteArrayAsync((string)list.Single(d => (string)d["kind"] == kind)["download_url"]).Result;
             }
         }
 

@@ -374,7 +374,8 @@ namespace PdmAddin.CadConversion
         internal static bool SaveAsFile(IApplication app, IKompasDocument doc, string path, out string error)
         {
             error = null;
-            try { if (File.Exists(path)) File.Delete(path); } catch { }
+            try { if (File.Exists(path)) File.Delete(path); }
+            catch (Exception e) { error = "старый файл не удалён: " + e.Message; return false; } // иначе проверка ниже нашла бы его
             using (new SilentScope(app, ksHideMessageEnum.ksHideMessageYes))
             {
                 try { doc.SaveAs(path); }
@@ -2737,6 +2738,7 @@ namespace PdmAddin.CadConversion
                 p.Direction = !p.Direction;
                 p.Update();
                 if (PlaneMatches(p, target)) return p;
+                TryDelete(p);
                 Log("КОМПАС: смещённая плоскость не легла на нужное место ни в одном направлении");
                 return null;
             }

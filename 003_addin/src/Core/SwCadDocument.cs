@@ -244,13 +244,16 @@ namespace PdmAddin.Core
                     false,
                     0,
                     true);
-                selMgr.ResumeSelectionList();
                 return ok;
             }
             catch (Exception ex)
             {
                 Logger.LogException($"ReplaceComponents2 упал для '{logPath}'", ex);
                 return false;
+            }
+            finally
+            {
+                selMgr.ResumeSelectionList();
             }
         }
 

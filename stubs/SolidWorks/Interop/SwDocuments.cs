@@ -168,7 +168,8 @@ namespace SolidWorks.Interop.sldworks
         {
             if (Action != (int)swExportToDWG_e.swExportToDWG_ExportSheetMetal || Data.FlatPattern == null || Data.FlatPattern.Count < 3)
                 return false;
-            SwExport.WriteDxf(FilePath, new[] { Data.FlatPattern }, new string[0]);
+            // Бит 1 маски SheetMetalOptions — геометрия развёртки; без него DXF выходит пустым.
+            SwExport.WriteDxf(FilePath, (SheetMetalOptions & 1) != 0 ? new[] { Data.FlatPattern } : new List<double[]>[0], new string[0]);
             return true;
         }
     }

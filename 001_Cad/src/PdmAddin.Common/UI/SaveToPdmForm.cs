@@ -64,6 +64,7 @@ namespace PdmAddin.UI
             _rootTargetFolderId = rootTargetFolderId;
 
             BuildUi();
+            Disposed += delegate { _derivativeTips.Dispose(); _rowMenu?.Dispose(); };
             Load += async delegate
             {
                 await ReloadAsync();
@@ -327,6 +328,7 @@ namespace PdmAddin.UI
 
             _derivativesPanel.Controls.Clear();
             _derivativeChecks.Clear();
+            _derivativeTips.RemoveAll();
 
             if (_derivativeRules == null || _derivativeRules.Catalog == null || _derivativeRules.Catalog.Count == 0)
             {
@@ -376,8 +378,7 @@ namespace PdmAddin.UI
                     Checked = defaults.Contains(type.Code),
                     Margin = new Padding(0, 0, 0, 2)
                 };
-                ToolTip tip = new ToolTip();
-                tip.SetToolTip(box, type.Description);
+                _derivativeTips.SetToolTip(box, type.Description);
                 _derivativeChecks[type.Code] = box;
                 _derivativesPanel.Controls.Add(box);
             }
@@ -395,6 +396,8 @@ namespace PdmAddin.UI
 
         private readonly Dictionary<string, CheckBox> _derivativeChecks =
             new Dictionary<string, CheckBox>(StringComparer.OrdinalIgnoreCase);
+        private readonly ToolTip _derivativeTips = new ToolTip();
+        private ContextMenuStrip _rowMenu;
 
         private DerivativeOptions BuildDerivativeOptions()
         {
@@ -807,7 +810,8 @@ namespace PdmAddin.UI
                 row.Selected = true;
             }
 
-            ContextMenuStrip menu = _grid.SelectedRows.Count > 1
+            _rowMenu?.Dispose();
+            ContextMenuStrip menu = _rowMenu = _grid.SelectedRows.Count > 1
                 ? BuildBulkMenu(HighlightedCandidates())
                 : BuildSingleRowMenu(candidate);
             menu.Show(_grid, e.Location);

@@ -136,10 +136,9 @@ namespace PdmAddin.UI
                 return;
             }
 
-            _currentItems = items;
-
             UiInvoke(() =>
             {
+                _currentItems = items; // вместе со строками списка: отмеченные индексы относятся к ним
                 _list.Items.Clear();
                 foreach (var item in items)
                 {

@@ -159,9 +159,13 @@ namespace PdmAddin.UI
             {
                 whereUsed = await api.GetWhereUsedAsync(file.Id).ConfigureAwait(false);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                whereUsed = new List<BomItemDto>();
+                // Без списка «где используется» ссылки сборок на файл не обновить — переименование не выполняется.
+                Logger.LogException("FileActions.RenameAsync: не получен список, где используется файл", ex);
+                uiInvoke(() => MessageBox.Show("Не удалось переименовать: не получен список сборок, где используется файл — " +
+                    ((ex as ApiException)?.DetailMessage ?? ex.Message), "PDM"));
+                return null;
             }
 
             try

@@ -23,6 +23,7 @@ namespace PdmAddin.UI
         private Button _loginButton;
         private Button _newProjectButton;
         private Label _userLabel;
+        private ContextMenuStrip _nodeMenu;
 
         private string CadName => _pdmService?.Cad?.Name ?? "CAD";
 
@@ -31,6 +32,7 @@ namespace PdmAddin.UI
             AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             AutoScaleMode = AutoScaleMode.Dpi;
             BuildUi();
+            Disposed += delegate { _nodeMenu?.Dispose(); };
         }
 
         public void Initialize(ApiClient api, PdmService pdmService, LocalWorkspace workspace,
@@ -348,7 +350,8 @@ namespace PdmAddin.UI
         {
             if (e.Button != MouseButtons.Right) return;
             _tree.SelectedNode = e.Node;
-            var menu = new ContextMenuStrip();
+            _nodeMenu?.Dispose();
+            var menu = _nodeMenu = new ContextMenuStrip();
 
             if (e.Node.Tag is ProjectDto project)
             {

@@ -192,6 +192,8 @@ namespace PdmAddin.Kompas
                     continue;
                 }
                 DependencyNode node = GetOrAdd(byKey, info.LocalPath, info.PdmName);
+                // Узел, пришедший только из чертежа или спецификации, считался 1 без компонентов — считаем их заново.
+                if (node.RelationKind == "модель чертежа" || node.RelationKind == "документ спецификации") node.Quantity = 0;
                 node.RelationKind = "компонент сборки";
                 node.IsVirtual = info.IsVirtual;
                 node.IsStub = info.IsStandard;       // стандартное изделие — заготовка без состава

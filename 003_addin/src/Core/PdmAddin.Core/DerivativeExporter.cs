@@ -264,12 +264,13 @@ namespace PdmAddin.Core
 
             var path = System.IO.Path.Combine(tempDir, TempFileName(tempDir, KindDxfFlat, ext));
             object placement = new double[12];
+            const int sheetMetalGeometry = 1; // маска SheetMetalOptions: геометрия развёртки
             Logger.Log($"DerivativeExporter: ExportToDWG2 -> '{path}'");
             bool ok;
             try
             {
                 ok = part.ExportToDWG2(path, doc.GetPathName(), (int)swExportToDWG_e.swExportToDWG_ExportSheetMetal,
-                                       true, placement, false, false, 0, null);
+                                       true, placement, false, false, sheetMetalGeometry, null);
             }
             catch (Exception ex)
             {

@@ -26,24 +26,35 @@ namespace PdmAddin.Core
 
             var pathSeen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            var view = drawing.GetFirstView() as View;
-            // У первого «вида» в листе это сам лист.
-            view = view?.GetNextView() as View;
-            for (; view != null; view = view.GetNextView() as View)
+            // GetFirstView отдаёт виды только активного листа: обходятся все листы, затем активным
+            // становится прежний лист (первый «вид» листа — сам лист, его имя — имя листа).
+            var activeSheet = (drawing.GetFirstView() as View)?.GetName2();
+            foreach (var sheetName in drawing.GetSheetNames() as Array ?? new object[0])
             {
-                var viewDoc = view.ReferencedDocument;
-                if (viewDoc == null || string.IsNullOrEmpty(SafePath(viewDoc)))
+                drawing.ActivateSheet(sheetName?.ToString());
+                var view = drawing.GetFirstView() as View;
+                // У первого «вида» в листе это сам лист.
+                view = view?.GetNextView() as View;
+                for (; view != null; view = view.GetNextView() as View)
                 {
-                    // Производный вид относится к той же модели, что и вид,
-                    // из которого он построен, — берём её.
-                    viewDoc = (view.GetBaseView() as View)?.ReferencedDocument;
+                    var viewDoc = view.ReferencedDocument;
+                    if (viewDoc == null || string.IsNullOrEmpty(SafePath(viewDoc)))
+                    {
+                        // Производный вид относится к той же модели, что и вид,
+                        // из которого он построен, — берём её.
+                        viewDoc = (view.GetBaseView() as View)?.ReferencedDocument;
+                    }
+                    var path = viewDoc == null ? null : SafePath(viewDoc);
+                    if (string.IsNullOrEmpty(path) || !pathSeen.Add(path))
+                    {
+                        continue;
+                    }
+                    models.Add(viewDoc);
                 }
-                var path = viewDoc == null ? null : SafePath(viewDoc);
-                if (string.IsNullOrEmpty(path) || !pathSeen.Add(path))
-                {
-                    continue;
-                }
-                models.Add(viewDoc);
+            }
+            if (activeSheet != null)
+            {
+                drawing.ActivateSheet(activeSheet);
             }
             return models;
         }

@@ -229,6 +229,7 @@ namespace PdmAddin.Core
             catch (Exception ex)
             {
                 Logger.LogException($"RelatedDrawingFinder: не удалось прочитать ссылки чертежа '{path}'", ex);
+                return refs; // без записи в кэш: при следующем поиске чертёж прочитается снова
             }
 
             _cache[path] = new CacheEntry { WriteTicks = writeTicks, Length = length, References = refs };

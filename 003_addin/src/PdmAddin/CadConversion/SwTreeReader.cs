@@ -107,7 +107,7 @@ namespace PdmAddin.CadConversion
 
                     bool makesBody = node.Extrude != null || node.Revolve != null || node.Loft != null;
                     FixCutByVolume(node, massBefore, makesBody && !hadBody);
-                    if (makesBody) hadBody = true;
+                    if (!node.Suppressed && ChangesBody(node.Kind)) hadBody = true; // тело может дать и операция, которую перенос не читает
                     if (node.MassAfter != null) massBefore = node.MassAfter.Volume;
 
                     _tree.Features.Add(node);

@@ -24,6 +24,7 @@ namespace PdmAddin.UI
         private Button _searchButton;
         private DataGridView _resultsGrid;
         private Label _statusLabel;
+        private ContextMenuStrip _rowMenu;
 
         private string CadName => _pdmService?.Cad?.Name ?? "CAD";
 
@@ -33,6 +34,7 @@ namespace PdmAddin.UI
             _pdmService = pdmService;
             _openFileCallback = openFileCallback;
             BuildUi();
+            Disposed += delegate { _rowMenu?.Dispose(); };
         }
 
         private void BuildUi()
@@ -123,7 +125,8 @@ namespace PdmAddin.UI
             _resultsGrid.ClearSelection();
             _resultsGrid.Rows[e.RowIndex].Selected = true;
 
-            var menu = new ContextMenuStrip();
+            _rowMenu?.Dispose();
+            var menu = _rowMenu = new ContextMenuStrip();
             menu.Items.Add($"Открыть в {CadName}", null, (s2, ev) => OpenInSolidWorks(item));
             menu.Items.Add("Информация о файле", null, (s2, ev) => ShowInfo(item));
             menu.Show(_resultsGrid, e.Location);

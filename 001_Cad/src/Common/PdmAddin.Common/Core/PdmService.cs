@@ -111,8 +111,9 @@ namespace PdmAddin.Core
                 {
                     children = await _api.GetChildrenAsync(parentId).ConfigureAwait(false);
                 }
-                catch (ApiException)
+                catch (ApiException ex)
                 {
+                    Logger.LogException($"CreateTargetedAliasesAsync: состав file_id={parentId} не получен — копии под именами ссылок не создаются", ex);
                     continue;
                 }
 
@@ -203,6 +204,7 @@ namespace PdmAddin.Core
                     catch (Exception ex)
                     {
                         Logger.LogException($"HealStaleReferencesAsync: не удалось получить '{item.Name}' — ссылки на него останутся устаревшими", ex);
+                        pathByOldName[pair.Key] = null; // ссылка будет запрошена и не заменена — попытка повторится
                         continue;
                     }
                 }
@@ -2087,12 +2089,12 @@ namespace PdmAddin.Core
             {
                 if (string.IsNullOrEmpty(standardPartName)) return null;
                 if (!_standardByName.TryGetValue(standardPartName, out var item)) return null;
+                _requested.Add(standardPartName);
 
                 var entry = _owner._workspace.FindByFileId(item.FileId);
                 if (entry != null && !entry.IsStub && !string.IsNullOrEmpty(entry.LocalPath) && File.Exists(entry.LocalPath))
                 {
                     _resolvedAsStandard.Add(standardPartName);
-                    _requested.Add(standardPartName);
                     return entry.LocalPath;
                 }
 

@@ -27,6 +27,8 @@ namespace PdmAddin.UI
         private readonly List<Guid> _roots = new List<Guid>();
         private readonly string _rootName;
         private DeletePlanDto _plan;
+        private int _planRequest; // номер последнего запроса плана: ответ на более ранний не применяется
+        private ContextMenuStrip _rowMenu;
 
         private Label _titleLabel;
         private Label _hintLabel;
@@ -53,6 +55,7 @@ namespace PdmAddin.UI
             _roots.Add(rootFileId);
             BuildUi();
             Load += async (s, e) => await ReloadAsync();
+            Disposed += delegate { _rowMenu?.Dispose(); };
         }
 
         private void BuildUi()
@@ -179,6 +182,7 @@ namespace PdmAddin.UI
 
         private async Task ReloadAsync()
         {
+            int request = ++_planRequest;
             _deleteButton.Enabled = false;
             _statusLabel.Text = "Запрашиваем план удаления...";
 
@@ -196,10 +200,12 @@ namespace PdmAddin.UI
             {
                 var roots = new List<Guid>(_roots);
                 var plan = await _api.GetDeletePlanAsync(roots, _mode).ConfigureAwait(true);
+                if (request != _planRequest) return;
                 _plan = plan;
             }
             catch (Exception ex)
             {
+                if (request != _planRequest) return;
                 _plan = null;
                 _grid.Rows.Clear();
                 _statusLabel.Text = "Не удалось построить план: " + Describe(ex);
@@ -351,7 +357,8 @@ namespace PdmAddin.UI
             _grid.ClearSelection();
             _grid.Rows[e.RowIndex].Selected = true;
 
-            var menu = new ContextMenuStrip();
+            _rowMenu?.Dispose();
+            var menu = _rowMenu = new ContextMenuStrip();
             var card = new ToolStripMenuItem("Информация об объекте", null,
                 delegate { ShowCard(item); });
             card.Enabled = item.ProjectId.HasValue;

@@ -21,6 +21,10 @@ namespace PdmAddin.UI
         [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
         private static extern IntPtr SetWindowLongPtr(IntPtr hWnd, int nIndex, IntPtr dwNewLong);
 
+        // В 32-разрядном user32 SetWindowLongPtrW нет: там это SetWindowLongW.
+        [DllImport("user32.dll", EntryPoint = "SetWindowLongW")]
+        private static extern int SetWindowLong32(IntPtr hWnd, int nIndex, int dwNewLong);
+
         /// <summary>
         /// Источник дескриптора главного окна, задаётся хостом.
         /// </summary>
@@ -104,7 +108,10 @@ namespace PdmAddin.UI
                 return;
             }
 
-            SetWindowLongPtr(self, GWLP_HWNDPARENT, parent);
+            if (IntPtr.Size == 8)
+                SetWindowLongPtr(self, GWLP_HWNDPARENT, parent);
+            else
+                SetWindowLong32(self, GWLP_HWNDPARENT, parent.ToInt32());
         }
 
         private sealed class Handle : IWin32Window

@@ -103,6 +103,8 @@ namespace PdmAddin.Core
                     childDoc = ResolveComponentDoc(comp);
 
                 DependencyNode node = GetOrAdd(host, byKey, path, fileName, childDoc, comp);
+                // Узел, пришедший только из чертежа, считался 1 без компонентов — считаем компоненты заново.
+                if (node.RelationKind == KindDrawingModel && node.NativeComponent == comp) node.Quantity = 0;
                 node.RelationKind = KindComponent;
                 DependencyNodes.AddParent(node, parent.FileName);
                 node.Quantity += 1;
