@@ -150,23 +150,16 @@ namespace PdmAddin.Tests
                 Assert.Contains("OK  " + part + ": Файл добавлен в PDM как новый (версия 1); производные: 3D модель (*.glb), STEP (*.step), Развёртка (*.dxf)", summary);
                 Assert.Contains("OK  " + drw + ": Файл добавлен в PDM как новый (версия 1); производные: PDF (*.pdf)", summary);
 
-                using (var http = new HttpClient())
-                {
-                    http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", h.Api.AccessToken);
-                    Func<string, JArray> derivatives = n => JArray.Parse(http.GetStringAsync(_server.BaseUrl + "/files/"
-                        + h.Workspace.FindByFileName(n).FileId + "/derivatives?version_number=1").Result);
-                    var list = derivatives(part);
-                    Assert.Equal(new[] { "dxf_flat", "step", "web3d" }, list.Select(d => (string)d["kind"]).OrderBy(k => k));
-                    Assert.Equal("pdf", (string)derivatives(drw).Single()["kind"]);
+                Assert.Equal(new[] { "dxf_flat", "step", "web3d" }, Derivatives(h, part).Select(d => (string)d["kind"]).OrderBy(k => k));
+                Assert.Equal("pdf", (string)Derivatives(h, drw).Single()["kind"]);
 
-                    // GLB (VRML детали через VrmlToGlb) читается: glTF 2.0, JSON-чанк с сеткой пластины — 12 треугольников.
-                    byte[] glb = http.GetByteArrayAsync((string)list.Single(d => (string)d["kind"] == "web3d")["download_url"]).Result;
-                    Assert.Equal("glTF", Encoding.ASCII.GetString(glb, 0, 4));
-                    Assert.Equal(2u, BitConverter.ToUInt32(glb, 4));
-                    Assert.Equal((uint)glb.Length, BitConverter.ToUInt32(glb, 8));
-                    var gltf = JObject.Parse(Encoding.UTF8.GetString(glb, 20, (int)BitConverter.ToUInt32(glb, 12)));
-                    Assert.Equal(36, gltf["meshes"][0]["primitives"].Sum(p => (int)gltf["accessors"][(int)p["indices"]]["count"]));
-                }
+                // GLB (VRML детали через VrmlToGlb) читается: glTF 2.0, JSON-чанк с сеткой пластины — 12 треугольников.
+                byte[] glb = Derivative(h, part, "web3d");
+                Assert.Equal("glTF", Encoding.ASCII.GetString(glb, 0, 4));
+                Assert.Equal(2u, BitConverter.ToUInt32(glb, 4));
+                Assert.Equal((uint)glb.Length, BitConverter.ToUInt32(glb, 8));
+                var gltf = JObject.Parse(Encoding.UTF8.GetString(glb, 20, (int)BitConverter.ToUInt32(glb, 12)));
+                Assert.Equal(36, gltf["meshes"][0]["primitives"].Sum(p => (int)gltf["accessors"][(int)p["indices"]]["count"]));
             }
         }
 
@@ -248,16 +241,26 @@ namespace PdmAddin.Tests
         private static string Root([CallerFilePath] string here = "") =>
             Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", ".."));
 
+        /// <summary>Производные первой версии файла <paramref name="name"/>, как их отдаёт сервер.</summary>
+        private JArray Derivatives(AddinHarness h, string name)
+        {
+            using (var http = Authorized(h))
+                return JArray.Parse(http.GetStringAsync(_server.BaseUrl + "/files/"
+                    + h.Workspace.FindByFileName(name).FileId + "/derivatives?version_number=1").Result);
+        }
+
         /// <summary>Содержимое производной <paramref name="kind"/> первой версии файла <paramref name="name"/>.</summary>
         private byte[] Derivative(AddinHarness h, string name, string kind)
         {
-            using (var http = new HttpClient())
-            {
-                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", h.Api.AccessToken);
-                var list = JArray.Parse(http.GetStringAsync(_server.BaseUrl + "/files/"
-                    + h.Workspace.FindByFileName(name).FileId + "/derivatives?version_number=1").Result);
-                return http.GetByteArrayAsync((string)list.Single(d => (string)d["kind"] == kind)["download_url"]).Result;
-            }
+            using (var http = Authorized(h))
+                return http.GetByteArrayAsync((string)Derivatives(h, name).Single(d => (string)d["kind"] == kind)["download_url"]).Result;
+        }
+
+        private static HttpClient Authorized(AddinHarness h)
+        {
+            var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", h.Api.AccessToken);
+            return http;
         }
 
         /// <summary>
