@@ -245,7 +245,7 @@ namespace PdmAddin.CadConversion
         public string Curve { get; set; }
         /// <summary>Ребро-окружность целиком (a1 − a0 ≥ 2π).</summary>
         public bool Closed { get; set; }
-        /// <summary>Радиус окружности ребра (мм) для кандидатов 2-го этапа снятия неоднозначности.</summary>
+        /// <summary>Радиус окружности ребра (мм) для кандидатов снятия неоднозначности.</summary>
         public double? Radius { get; set; }
         /// <summary>Ориентация параметризации относительно t₀ → t₁.</summary>
         public bool? Flipped { get; set; }
