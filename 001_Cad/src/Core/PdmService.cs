@@ -498,7 +498,7 @@ namespace PdmAddin.Core
             if (tree == null) return map;
             if (!_cad.KeepsStandardPartsAsStubs) return map;
 
-            var stubs = tree
+            var replacements = tree
                 .Where(i => i.HasContent && !i.IsStub && !string.IsNullOrEmpty(i.Name))
                 .Where(i =>
                 {
@@ -507,8 +507,8 @@ namespace PdmAddin.Core
                 })
                 .ToList();
 
-            foreach (var item in stubs) map[item.Name] = item;
-            foreach (var item in stubs)
+            foreach (var item in replacements) map[item.Name] = item;
+            foreach (var item in replacements)
                 foreach (var previous in item.PreviousNames)
                     if (!string.IsNullOrEmpty(previous) && !map.ContainsKey(previous)) map[previous] = item;
             return map;
