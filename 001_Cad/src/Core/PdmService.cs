@@ -1920,9 +1920,9 @@ namespace PdmAddin.Core
             var downloaded = new List<string>();
             foreach (var spec in specifications)
             {
-                var path = await DownloadIntoProjectAsync(spec.FileId, projectId).ConfigureAwait(false);
-                if (path != null)
-                    downloaded.Add(path);
+                var name = await DownloadIntoProjectAsync(spec.FileId, projectId).ConfigureAwait(false);
+                if (name != null)
+                    downloaded.Add(name);
 
                 List<BomItemDto> children;
                 try
@@ -1940,9 +1940,9 @@ namespace PdmAddin.Core
                 {
                     if (child.FileId == rootFileId) continue;
                     if (!IsDrawingFile(child.FileName) || IsPresentLocally(child.FileId)) continue;
-                    var drawingPath = await DownloadIntoProjectAsync(child.FileId, projectId).ConfigureAwait(false);
-                    if (drawingPath != null)
-                        downloaded.Add(drawingPath);
+                    var drawingName = await DownloadIntoProjectAsync(child.FileId, projectId).ConfigureAwait(false);
+                    if (drawingName != null)
+                        downloaded.Add(drawingName);
                 }
             }
             return downloaded;
