@@ -127,7 +127,7 @@ namespace PdmAddin.UI
 
             _rowMenu?.Dispose();
             var menu = _rowMenu = new ContextMenuStrip();
-            menu.Items.Add($"Открыть в {CadName}", null, (s2, ev) => OpenInSolidWorks(item));
+            menu.Items.Add($"Открыть в {CadName}", null, (s2, ev) => OpenInCad(item));
             menu.Items.Add("Информация о файле", null, (s2, ev) => ShowInfo(item));
             menu.Show(_resultsGrid, e.Location);
         }
@@ -205,7 +205,7 @@ namespace PdmAddin.UI
                 _resultsGrid.Rows.Add("(ничего не найдено)", "", "", "", "");
         }
 
-        private void OpenInSolidWorks(FileSearchResultDto item)
+        private void OpenInCad(FileSearchResultDto item)
         {
             if (_openFileCallback == null)
             {
