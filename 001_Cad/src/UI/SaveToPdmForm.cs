@@ -126,9 +126,9 @@ namespace PdmAddin.UI
             _toolbar.Controls.Add(MakeButton("Check-in", 100, async delegate { await CheckinSelectionAsync(); }));
             _toolbar.Controls.Add(MakeButton("Папка в PDM...", 130, delegate { ChooseFolderForSelection(); }));
             _toolbar.Controls.Add(MakeButton("Переименовать...", 130, async delegate { await RenameSelectedRowAsync(); }));
-            Button relinkButton = MakeButton("Связанные чертежи...", 165, async delegate { await AddRelatedDrawingsAsync(); });
-            _toolbar.Controls.Add(relinkButton);
-            _toolbar.SetFlowBreak(relinkButton, true);
+            Button relatedDrawingsButton = MakeButton("Связанные чертежи...", 165, async delegate { await AddRelatedDrawingsAsync(); });
+            _toolbar.Controls.Add(relatedDrawingsButton);
+            _toolbar.SetFlowBreak(relatedDrawingsButton, true);
             _toolbar.Controls.Add(MakeButton("Связать с PDM...", 150, async delegate { await LinkSelectionAsync(); }));
             _toolbar.Controls.Add(MakeButton("Заменить файлом из PDM...", 190, async delegate { await ReplaceSelectedRowAsync(); }));
             _toolbar.Controls.Add(MakeButton("Отметить выделенные", 155, delegate { SetSelectionChecked(true); }));
