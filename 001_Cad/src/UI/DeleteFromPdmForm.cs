@@ -149,7 +149,7 @@ namespace PdmAddin.UI
             AddTextColumn(grid, "Почему в списке", 150);
             AddTextColumn(grid, "Препятствия", 200);
 
-            for (int i = 1; i <= 7; i++)
+            for (int i = ColName; i <= ColBlockers; i++)
             {
                 grid.Columns[i].ReadOnly = true;
             }
