@@ -414,8 +414,7 @@ namespace PdmAddin.UI
             try
             {
                 var roots = new List<Guid>(_roots);
-                DeleteBatchResultDto result = await _api.DeleteBatchAsync(roots, _mode).ConfigureAwait(true);
-                Result = result;
+                Result = await _api.DeleteBatchAsync(roots, _mode).ConfigureAwait(true);
             }
             catch (ApiException ex)
             {
