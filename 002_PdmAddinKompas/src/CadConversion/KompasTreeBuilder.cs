@@ -386,7 +386,7 @@ namespace PdmAddin.CadConversion
                 error = "файл не появился";
                 try
                 {
-                    var ke = (IKompasError)app.KompasError;
+                    var ke = app.KompasError;
                     error = error + string.Format(" (KompasError {0}: {1})", ke?.Code, ke?.Description);
                 }
                 catch { }
@@ -919,8 +919,8 @@ namespace PdmAddin.CadConversion
             try
             {
                 raw = epsilon > 0.0
-                    ? (object)_part.FindObjectsByPointEx(p.X, p.Y, p.Z, false, epsilon)
-                    : (object)_part.FindObjectsByPoint(p.X, p.Y, p.Z, false);
+                    ? _part.FindObjectsByPointEx(p.X, p.Y, p.Z, false, epsilon)
+                    : _part.FindObjectsByPoint(p.X, p.Y, p.Z, false);
             }
             catch (Exception e) { Log(string.Format("КОМПАС: FindObjectsByPoint{0} — {1}", p, e.Message)); }
             var arr = raw as object[];
@@ -2770,7 +2770,7 @@ namespace PdmAddin.CadConversion
                 case SketchEntityType.Circle:
                 {
                     var c = info.ToKompas(e.Center);
-                    ICircle circle = (ICircle)container.Circles.Add();
+                    ICircle circle = container.Circles.Add();
                     circle.Xc = c.X; circle.Yc = c.Y; circle.Radius = e.Radius; circle.Style = style;
                     circle.Update();
                     return true;
@@ -2790,7 +2790,7 @@ namespace PdmAddin.CadConversion
 
         private static void DrawLine(IDrawingContainer container, Vec2 a, Vec2 b, int style)
         {
-            ILineSegment l = (ILineSegment)container.LineSegments.Add();
+            ILineSegment l = container.LineSegments.Add();
             l.X1 = a.X; l.Y1 = a.Y; l.X2 = b.X; l.Y2 = b.Y; l.Style = style;
             l.Update();
         }
@@ -2872,7 +2872,7 @@ namespace PdmAddin.CadConversion
 
             if (e.Closed)
             {
-                IEllipse el = (IEllipse)container.Ellipses.Add();
+                IEllipse el = container.Ellipses.Add();
                 el.Xc = c.X; el.Yc = c.Y; el.SemiAxisA = e.MajorRadius; el.SemiAxisB = e.MinorRadius;
                 el.Angle = angleDeg; el.Style = style; el.Update();
                 double devF = MaxDeviation(el, kpoly);
