@@ -1691,9 +1691,9 @@ namespace PdmAddin.CadConversion
             // Вырез вращением: глубина выреза «насквозь» перекрывает деталь с запасом.
             double through = Math.Max(_throughLength, CurrentGabaritDiagonal() * 2 + 10);
             double tipH = 0.0;
-            var lastY = d.Profile[d.Profile.Count - 1];
+            var last = d.Profile[d.Profile.Count - 1];
             if (!d.ThroughAll && d.TipAngle > 0.0 && d.TipAngle < 180.0)
-                tipH = lastY.X / Math.Tan(d.TipAngle / 2.0 * Math.PI / 180.0);   // конус сверла
+                tipH = last.X / Math.Tan(d.TipAngle / 2.0 * Math.PI / 180.0);   // конус сверла
 
             Vec3 dir = d.Direction.Normalized();
             var variants = new List<RebuildVariant>
@@ -2882,12 +2882,12 @@ namespace PdmAddin.CadConversion
             }
 
             Vec2 ks = info.ToKompas(e.Start), ke = info.ToKompas(e.End);
-            Func<Vec2, double> ratio = p =>
+            Func<Vec2, double> ellipseParam = p =>
             {
                 Vec2 d = p - c;
                 return Math.Atan2((d.X * v.X + d.Y * v.Y) / e.MinorRadius, (d.X * u.X + d.Y * u.Y) / e.MajorRadius);
             };
-            double t1 = ratio(ks), t2 = ratio(ke);
+            double t1 = ellipseParam(ks), t2 = ellipseParam(ke);
             // В зеркальной СК направление обхода меняется.
             bool dir = info.Mirrored ? !e.CounterClockwise : e.CounterClockwise;
 
