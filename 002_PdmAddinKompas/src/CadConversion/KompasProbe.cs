@@ -297,14 +297,14 @@ namespace PdmAddin.CadConversion
             tree.Features.Add(fp);
 
             // отверстие Ø10 насквозь с цековкой Ø18 глубиной 5 мм.
-            Action<double, double> HoleCount = (hx, hy) =>
+            Action<double, double> addHole = (hx, hy) =>
             {
                 acc.Add(-(Math.PI * 9 * 9 * 5), new Vec3(hx, hy, 17.5), 0);
                 acc.Add(-(Math.PI * 5 * 5 * 15), new Vec3(hx, hy, 7.5),
                     2 * Math.PI * 9 * 5 + Math.PI * (9 * 9 - 5 * 5) + 2 * Math.PI * 5 * 15
                     - Math.PI * 9 * 9 - Math.PI * 5 * 5);
             };
-            HoleCount(20, 20);
+            addHole(20, 20);
 
             // шесть отверстий: исходное с привязкой к двум рёбрам, линейный массив из трёх
             // и его зеркало.
@@ -351,8 +351,8 @@ namespace PdmAddin.CadConversion
                 MassAfter = acc.Snapshot()
             };
             tree.Features.Add(hole);
-            HoleCount(60, 20);
-            HoleCount(100, 20);
+            addHole(60, 20);
+            addHole(100, 20);
             FeatureNode holeArray = new FeatureNode
             {
                 Id = next(),
@@ -369,9 +369,9 @@ namespace PdmAddin.CadConversion
                 MassAfter = acc.Snapshot()
             };
             tree.Features.Add(holeArray);
-            HoleCount(20, 60);
-            HoleCount(60, 60);
-            HoleCount(100, 60);
+            addHole(20, 60);
+            addHole(60, 60);
+            addHole(100, 60);
 
             // зеркало отверстия и массива относительно плоскости y = 40.
             tree.Features.Add(new FeatureNode
@@ -403,17 +403,17 @@ namespace PdmAddin.CadConversion
             bossSketch.Sketch.Support.FaceNormal = Vec3.UnitZ;
             tree.Features.Add(bossSketch);
 
-            Action<double, double> bossCount = (bx, by) =>
+            Action<double, double> addBoss = (bx, by) =>
                 acc.Add(Math.PI * 3.0 * 3.0 * 5.0, new Vec3(bx, by, 22.5), 2.0 * Math.PI * 3.0 * 5.0);
-            bossCount(40, 50);
+            addBoss(40, 50);
             FeatureNode fb = ex(next(), "Бобышка", sb, 5, Vec3.UnitZ);
             fb.MassAfter = acc.Snapshot();
             tree.Features.Add(fb);
 
             // круговой массив — копии вокруг (40;40;0)
-            bossCount(30, 40);
-            bossCount(40, 30);
-            bossCount(50, 40);
+            addBoss(30, 40);
+            addBoss(40, 30);
+            addBoss(50, 40);
             tree.Features.Add(new FeatureNode
             {
                 Id = next(),
