@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using PdmAddin.Core;
-using ksPartEnum = Kompas6Constants.ksHideMessageEnum;
+using ksHideMessageEnum = Kompas6Constants.ksHideMessageEnum;
 
 namespace PdmAddin.Kompas
 {
@@ -312,7 +312,7 @@ namespace PdmAddin.Kompas
         {
             string before = SafeFileName(part);
             bool updated = false;
-            using (new SilentScope(_host.App, ksPartEnum.ksHideMessageYes))
+            using (new SilentScope(_host.App, ksHideMessageEnum.ksHideMessageYes))
             {
                 try
                 {
@@ -394,7 +394,7 @@ namespace PdmAddin.Kompas
                 bool ok = ReplaceInDocument(doc, entry.Key, link.FileName, newPath);
                 if (!ok || !AllViewsPointTo(viewsOfFile, newPath))
                 {
-                    using (new SilentScope(_host.App, ksPartEnum.ksHideMessageYes))
+                    using (new SilentScope(_host.App, ksHideMessageEnum.ksHideMessageYes))
                     {
                         foreach (KompasAPI7.IAssociationView view in viewsOfFile)
                         {
@@ -530,7 +530,7 @@ namespace PdmAddin.Kompas
                 Logger.LogException("KompasReferences: внешние ссылки документа не прочитаны", ex);
             }
 
-            using (new SilentScope(_host.App, ksPartEnum.ksHideMessageYes))
+            using (new SilentScope(_host.App, ksHideMessageEnum.ksHideMessageYes))
             {
                 foreach (string old in candidates)
                 {
