@@ -269,7 +269,7 @@ namespace PdmAddin.Kompas
                 return 0;
             }
 
-            KompasAPI7.IKompasDocument doc = _host.FindOpenDocument(path) as KompasCadDocument
+            KompasAPI7.IKompasDocument doc = _host.FindOpenDocument(path)
                 is KompasCadDocument c ? c.Document : null;
             bool invisible = false;
             bool canSave = true;
