@@ -59,17 +59,17 @@ namespace PdmAddin.Kompas
 
         public bool get_IsFunctionEnable(ksKompasLibraryFunctionEnum FunctionID)
         {
-            switch ((int)FunctionID)
+            switch (FunctionID)
             {
-                case 17003:
-                case 17004:
-                case 17007:
-                case 17008:
-                case 17009:
-                case 17010:
-                case 17011:
-                case 17012:
-                case 17013:
+                case ksKompasLibraryFunctionEnum.ksLFLibraryName:
+                case ksKompasLibraryFunctionEnum.ksLFDisplayLibraryName:
+                case ksKompasLibraryFunctionEnum.ksLFRunLibraryCommand:
+                case ksKompasLibraryFunctionEnum.ksLFIsOnApplication7:
+                case ksKompasLibraryFunctionEnum.ksLFInitLibrary:
+                case ksKompasLibraryFunctionEnum.ksLFBeginUnloadLibrary:
+                case ksKompasLibraryFunctionEnum.ksLFFillLibraryMenu:
+                case ksKompasLibraryFunctionEnum.ksLFGetLibraryCommandState:
+                case ksKompasLibraryFunctionEnum.ksLFGetDisableReason:
                     return true;
                 default:
                     return false;
