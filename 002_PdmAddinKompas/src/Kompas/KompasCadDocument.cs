@@ -169,9 +169,9 @@ namespace PdmAddin.Kompas
                     return false;
                 }
             }
-            int solverCode = _host.LastErrorCode(0);
-            if (solverCode != 0)
-                Logger.Log($"KompasCadDocument.{operation}: KompasError {solverCode} ({_host.LastErrorText()}) — " +
+            int kompasError = _host.LastErrorCode(0);
+            if (kompasError != 0)
+                Logger.Log($"KompasCadDocument.{operation}: KompasError {kompasError} ({_host.LastErrorText()}) — " +
                            "исключения не было, результат проверяется по факту");
             return true;
         }
