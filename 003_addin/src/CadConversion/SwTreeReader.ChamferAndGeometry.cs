@@ -9,7 +9,7 @@ namespace PdmAddin.CadConversion
     internal sealed partial class SwTreeReader
     {
         // ------------------------------------------------------------------
-        // Фаска (второй проход)
+        // Фаска
         // ------------------------------------------------------------------
 
         private ChamferData ReadChamfer(IChamferFeatureData2 def, FeatureNode node)
@@ -268,10 +268,10 @@ namespace PdmAddin.CadConversion
         }
 
         // ==================================================================
-        // Второй проход: лофт, отверстия, массивы, зеркала, 3D-эскизы
+        // Лофт, отверстия, массивы, зеркала, 3D-эскизы
         // ==================================================================
 
-        private bool ReadStage2(IFeature feat, string type, object def, FeatureNode node)
+        private bool TryReadLoftHolePatternMirror(IFeature feat, string type, object def, FeatureNode node)
         {
             // 3D-эскиз
             if (type == "3DProfileFeature") { node.Kind = FeatureKind.Sketch3D; return true; }

@@ -244,7 +244,7 @@ namespace PdmAddin.CadConversion
                 return;
             }
 
-            if (ReadStage2(feat, type, def, node)) return;
+            if (TryReadLoftHolePatternMirror(feat, type, def, node)) return;
 
             if (def is IExtrudeFeatureData2 extrude)
             {
