@@ -74,7 +74,7 @@ namespace PdmAddin.Core
         {
             int err = 0, warn = 0;
             // swSaveAsOptions_Silent
-            bool ok = _doc.Save3(1, ref err, ref warn);
+            bool ok = _doc.Save3((int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref err, ref warn);
             errorCode = err;
             return ok;
         }
@@ -83,7 +83,7 @@ namespace PdmAddin.Core
         {
             int err = 0, warn = 0;
             // currentVersion = 0, swSaveAsOptions_Silent = 1
-            bool ok = _doc.Extension.SaveAs3(path, 0, 1, null, null, ref err, ref warn);
+            bool ok = _doc.Extension.SaveAs3(path, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, null, ref err, ref warn);
             errorCode = err;
             return ok;
         }
@@ -277,7 +277,7 @@ namespace PdmAddin.Core
             if (IsSuppressedSafe(comp))
                 return null;
 
-            try { comp.SetSuppression2(2); }
+            try { comp.SetSuppression2((int)swComponentSuppressionState_e.swComponentFullyResolved); }
             catch (Exception ex) { Logger.LogException("ResolvedComponentPath: SetSuppression2 не удался", ex); }
             try { return comp.GetPathName(); }
             catch { return null; }
@@ -355,7 +355,7 @@ namespace PdmAddin.Core
                 IModelDoc2 sub = SafeGetModelDoc(comp);
                 if (sub == null)
                 {
-                    try { comp.SetSuppression2(2); } catch { /* best-effort */ }
+                    try { comp.SetSuppression2((int)swComponentSuppressionState_e.swComponentFullyResolved); } catch { /* best-effort */ }
                     sub = SafeGetModelDoc(comp);
                 }
                 if (sub is AssemblyDoc)
@@ -372,7 +372,7 @@ namespace PdmAddin.Core
                        string.Join(", ", repaired));
 
             int saveErr = 0, saveWarn = 0;
-            if (!modelDoc.Extension.SaveAs3(modelDoc.GetPathName(), 0, 1, null, null, ref saveErr, ref saveWarn))
+            if (!modelDoc.Extension.SaveAs3(modelDoc.GetPathName(), (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, null, ref saveErr, ref saveWarn))
             {
                 Logger.Log($"HealAssemblyLevel: не удалось сохранить локальный файл после починки " +
                            $"(ошибка {saveErr})");
@@ -461,7 +461,7 @@ namespace PdmAddin.Core
 
             Rebuild();
             int saveErr = 0, saveWarn = 0;
-            if (!_doc.Extension.SaveAs3(_doc.GetPathName(), 0, 1, null, null, ref saveErr, ref saveWarn))
+            if (!_doc.Extension.SaveAs3(_doc.GetPathName(), (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, null, ref saveErr, ref saveWarn))
             {
                 Logger.Log($"HealDrawing: не удалось сохранить чертёж локально (ошибка {saveErr})");
             }
