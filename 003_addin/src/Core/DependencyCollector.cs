@@ -26,7 +26,7 @@ namespace PdmAddin.Core
 
             DependencyNode root = GetOrAdd(host, byKey, rootPath, rootName, rootDoc, null);
             root.IsRoot = true;
-            root.RelationKind = "корень";
+            root.RelationKind = CadRelationKinds.Root;
             root.Quantity = 1;
 
             try
