@@ -218,7 +218,7 @@ namespace PdmAddin.CadConversion
             var snap = new MassSnapshot();
             try
             {
-                if (doc as IPartDoc is IPartDoc part && part.GetBodies2((int)swBodyType_e.swSolidBody, true) is object[] bodies)
+                if (doc is IPartDoc part && part.GetBodies2((int)swBodyType_e.swSolidBody, true) is object[] bodies)
                 {
                     snap.Bodies = bodies.Length;
                 }
@@ -246,7 +246,7 @@ namespace PdmAddin.CadConversion
             {
                 try
                 {
-                    if (doc as IPartDoc is IPartDoc part && part.GetPartBox(true) is double[] box && box.Length >= 6)
+                    if (doc is IPartDoc part && part.GetPartBox(true) is double[] box && box.Length >= 6)
                     {
                         snap.BoxMin = new Vec3(box[0] * MM, box[1] * MM, box[2] * MM);
                         snap.BoxMax = new Vec3(box[3] * MM, box[4] * MM, box[5] * MM);

@@ -48,7 +48,7 @@ namespace PdmAddin.Core
             }
 
             // Дедупликация: группируем по FileName, суммируем Quantity
-            var results = rawRefs
+            return rawRefs
                 .GroupBy(r => r.FileName)
                 .Select(g => new CadReference
                 {
@@ -57,8 +57,6 @@ namespace PdmAddin.Core
                     Quantity = g.Count()
                 })
                 .ToList();
-
-            return results;
         }
     }
 }

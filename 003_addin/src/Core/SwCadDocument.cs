@@ -238,13 +238,12 @@ namespace PdmAddin.Core
                 selMgr.SuspendSelectionList();
                 selMgr.AddSelectionListObject(comp, null);
 
-                bool ok = asm.ReplaceComponents2(
+                return asm.ReplaceComponents2(
                     newPath,
                     comp.ReferencedConfiguration,
                     false,
                     0,
                     true);
-                return ok;
             }
             catch (Exception ex)
             {

@@ -101,8 +101,7 @@ namespace PdmAddin.Core
                 while (doc != null)
                 {
                     ModelDoc2 next = doc.GetNext() as ModelDoc2;
-                    IModelDoc2 m = doc;
-                    if (m != null) result.Add(Wrap(m));
+                    result.Add(Wrap(doc));
                     doc = next;
                 }
             }
