@@ -24,10 +24,10 @@ namespace PdmAddin.Core
             object propTypes  = null;
             object propVals   = null;
             object resolvedVals = null;
-            object valOutResolved = null;
+            object propLinks = null;
 
             propMgr.GetAll3(ref propNames, ref propTypes, ref propVals,
-                            ref resolvedVals, ref valOutResolved);
+                            ref resolvedVals, ref propLinks);
 
             string[] names   = propNames as string[];
             string[] rawVals = propVals  as string[];
@@ -69,14 +69,14 @@ namespace PdmAddin.Core
                 }
 
                 string resolved, rawValue;
-                bool wasRes, canResolve;
-                propMgr.Get6(name, false, out resolved, out rawValue, out wasRes, out canResolve);
+                bool wasRes, linkToProperty;
+                propMgr.Get6(name, false, out rawValue, out resolved, out wasRes, out linkToProperty);
 
-                bool stored = string.Equals(resolved ?? "", value ?? "", StringComparison.Ordinal);
+                bool stored = string.Equals(rawValue ?? "", value ?? "", StringComparison.Ordinal);
                 if (!stored)
                     Logger.Log(string.Format(
                         "CustomPropertyHelper.SetProperty: «{0}» = «{1}» не записано (Add3={2}, сейчас «{3}»)",
-                        name, value, added, resolved));
+                        name, value, added, rawValue));
                 return stored;
             }
             catch (Exception ex)
@@ -132,8 +132,8 @@ namespace PdmAddin.Core
 
                 string target = variants.First(v => !string.Equals(v, canonical, StringComparison.Ordinal));
                 string value, resolved;
-                bool wasRes, canResolve;
-                propMgr.Get6(canonical, false, out value, out resolved, out wasRes, out canResolve);
+                bool wasRes, linkToProperty;
+                propMgr.Get6(canonical, false, out value, out resolved, out wasRes, out linkToProperty);
 
                 if (!SetProperty(modelDoc, target, value ?? "")) return false;
                 DeleteCanonicalDuplicate(propMgr, variants, target, canonical);

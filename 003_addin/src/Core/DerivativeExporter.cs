@@ -79,10 +79,10 @@ namespace PdmAddin.Core
             // сохранился бы из другого документа.
             using (var active = new ActiveDocScope(swApp, doc))
             {
-                var actualTitle = SwCompat.GetActiveDoc(swApp)?.GetPathName();
+                var activePath = SwCompat.GetActiveDoc(swApp)?.GetPathName();
                 var pdmPath = doc.GetPathName();
-                Logger.Log($"DerivativeExporter: экспорт '{pdmName}', активный документ = '{actualTitle}'");
-                if (!active.Ok || !string.Equals(actualTitle, pdmPath, StringComparison.OrdinalIgnoreCase))
+                Logger.Log($"DerivativeExporter: экспорт '{pdmName}', активный документ = '{activePath}'");
+                if (!active.Ok || !string.Equals(activePath, pdmPath, StringComparison.OrdinalIgnoreCase))
                 {
                     notes.Add("производные не созданы: документ не удалось сделать активным " +
                               "(экспорт дал бы геометрию другого документа)");
@@ -238,8 +238,8 @@ namespace PdmAddin.Core
                     Logger.Log($"DerivativeExporter: настройка '{constantName}' не поддерживается этой версией SolidWorks — пропускаем");
                     return;
                 }
-                var value2 = (int)Enum.Parse(enumType, constantName);
-                swApp.SetUserPreferenceToggle(value2, value);
+                var toggle = (int)Enum.Parse(enumType, constantName);
+                swApp.SetUserPreferenceToggle(toggle, value);
             }
             catch (Exception ex)
             {
