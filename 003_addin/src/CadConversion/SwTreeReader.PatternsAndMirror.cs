@@ -163,19 +163,19 @@ namespace PdmAddin.CadConversion
                         if (t != null)
                         {
                             var probe = d.AxisPoint + Perpendicular(d.AxisDirection) * 100;
-                            var slt = Transform(t, probe.X / MM, probe.Y / MM, probe.Z / MM);
-                            if (slt != null)
+                            var rotated = Transform(t, probe.X / MM, probe.Y / MM, probe.Z / MM);
+                            if (rotated != null)
                             {
-                                slt *= MM;
+                                rotated *= MM;
                                 var r0 = probe - d.AxisPoint;
-                                var r1 = slt - d.AxisPoint;
+                                var r1 = rotated - d.AxisPoint;
                                 var sin = r0.Cross(r1).Dot(d.AxisDirection);
                                 if (Math.Abs(sin) > 1e-6)
                                 {
                                     if (sin < 0) d.AxisDirection = -d.AxisDirection;
                                     d.AxisDirectionCertain = true;
                                     var swAngle = Math.Atan2(Math.Abs(sin), r0.Dot(r1)) * DEG;
-                                    d.InstanceOffsets = new List<Vec3> { slt - probe };
+                                    d.InstanceOffsets = new List<Vec3> { rotated - probe };
                                     Log(string.Format(
                                         "SW: круговой массив «{0}»: первый экземпляр повёрнут на {1:0.###}° (шаг по описанию {2:0.###}°)",
                                         node.Name, swAngle, d.AngleStep));

@@ -302,8 +302,8 @@ namespace PdmAddin.CadConversion
         {
             var sketch = (ISketch)feat.GetSpecificFeature2();
 
-            MathTransform viewTransform = sketch.ModelToSketchTransform;
-            Frame3 frame = FrameOf((MathTransform)viewTransform.Inverse());
+            MathTransform modelToSketch = sketch.ModelToSketchTransform;
+            Frame3 frame = FrameOf((MathTransform)modelToSketch.Inverse());
             if (frame == null) throw new InvalidOperationException("Не удалось получить систему координат эскиза");
 
             var data = new SketchData { Frame = frame, Support = ReadSupport(sketch, frame) };
