@@ -105,16 +105,16 @@ namespace PdmAddin.Core
             if (kind != CadDocKind.Part && kind != CadDocKind.Assembly) return false;
             if (values == null || values.Count == 0) return true;
 
-            bool changed = true;
+            bool allWritten = true;
             foreach (var kv in values)
             {
                 string canonical = PdmPropertyNames.CanonicalOf(kv.Key);
                 if (canonical == null) continue; // не из реестра PDM — пропускаем
                 if (!CustomPropertyHelper.SetGroupProperty(_doc, canonical, kv.Value ?? ""))
-                    changed = false;
+                    allWritten = false;
             }
 
-            return changed;
+            return allWritten;
         }
 
         public bool EnsureDesignationProperties(string defaultDesignation)
