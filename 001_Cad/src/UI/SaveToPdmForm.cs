@@ -1446,7 +1446,7 @@ namespace PdmAddin.UI
                 .ToDictionary(g => g.Key, g => g.First().Node, StringComparer.OrdinalIgnoreCase);
 
             List<DependencyNode> nodes = drawings
-                .Select(d => DependencyNodes.CreateExternalNode(d.FilePath, "чертёж для",
+                .Select(d => DependencyNodes.CreateExternalNode(d.FilePath, CadRelationKinds.DrawingFor,
                     d.ModelFileNames
                         .Select(n =>
                         {

@@ -89,7 +89,7 @@ namespace PdmAddin.Kompas
             DependencyNode rootNode = GetOrAdd(byKey, rootPath, rootName);
             rootNode.Doc = root;
             rootNode.IsRoot = true;
-            rootNode.RelationKind = "корень";
+            rootNode.RelationKind = CadRelationKinds.Root;
             rootNode.Quantity = 1;
             rootNode.IsDirty = root.IsDirty;
 
@@ -193,8 +193,8 @@ namespace PdmAddin.Kompas
                 }
                 DependencyNode node = GetOrAdd(byKey, info.LocalPath, info.PdmName);
                 // Узел, пришедший только из чертежа или спецификации, считался 1 без компонентов — считаем их заново.
-                if (node.RelationKind == "модель чертежа" || node.RelationKind == "документ спецификации") node.Quantity = 0;
-                node.RelationKind = "компонент сборки";
+                if (node.RelationKind == CadRelationKinds.DrawingModel || node.RelationKind == CadRelationKinds.SpecificationDocument) node.Quantity = 0;
+                node.RelationKind = CadRelationKinds.Component;
                 node.IsVirtual = info.IsVirtual;
                 node.IsStub = info.IsStandard;       // стандартное изделие — заготовка без состава
                 node.NativeComponent = part;
@@ -224,7 +224,7 @@ namespace PdmAddin.Kompas
                 DependencyNode node = GetOrAdd(byKey, path, name);
                 if (string.IsNullOrEmpty(node.RelationKind))
                 {
-                    node.RelationKind = "модель чертежа";
+                    node.RelationKind = CadRelationKinds.DrawingModel;
                 }
                 if (node.Quantity == 0)
                 {
@@ -308,7 +308,7 @@ namespace PdmAddin.Kompas
                 DependencyNode node = GetOrAdd(byKey, path, name);
                 if (string.IsNullOrEmpty(node.RelationKind))
                 {
-                    node.RelationKind = "документ спецификации";
+                    node.RelationKind = CadRelationKinds.SpecificationDocument;
                 }
                 if (node.Quantity == 0)
                 {
@@ -374,7 +374,7 @@ namespace PdmAddin.Kompas
                     continue; // взаимная ассоциация: корень — в составе своей спецификации, повторно не добавляется
                 }
                 DependencyNode specNode = GetOrAdd(byKey, specPath, Path.GetFileName(specPath));
-                specNode.RelationKind = "спецификация для";
+                specNode.RelationKind = CadRelationKinds.SpecificationFor;
                 specNode.Quantity = 1;
                 specNode.SelectByDefault = true;
                 specNode.ChildKeys.Add(rootKey);
@@ -406,7 +406,7 @@ namespace PdmAddin.Kompas
                     if (!byKey.TryGetValue(drawingKey, out DependencyNode drawingNode))
                     {
                         drawingNode = GetOrAdd(byKey, path, name);
-                        drawingNode.RelationKind = "чертёж для";
+                        drawingNode.RelationKind = CadRelationKinds.DrawingFor;
                         drawingNode.Quantity = 1;
                         drawingNode.ChildKeys.Add(rootKey);
                         DependencyNodes.AddParent(drawingNode, rootNode.FileName);
